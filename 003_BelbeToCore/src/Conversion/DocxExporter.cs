@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using ListItem = BelbeTo.Core.Models.ListItem;
 using Drawing = DocumentFormat.OpenXml.Drawing;
 using DW = DocumentFormat.OpenXml.Wordprocessing;
 using Pictures = DocumentFormat.OpenXml.Drawing.Pictures;

@@ -6,8 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using BelbeTo.Core.Models;
 using BelbeTo.Core.Models.Formatting;
-using BelbeTo.Core.Services.Diagrams;
-using BelbeTo.Core.Services.Formatting;
 using BelbeTo.Core.Services.Licensing;
 
 namespace BelbeTo.Core.Services;
