@@ -129,13 +129,13 @@ async function renderOne(msg) {
     const b = await ensureBrowser();
     const page = await b.newPage();
     try {
-      const mermaidUrl = pathToFileURL(mermaidJsPath).href;
       const html = `<!DOCTYPE html><html><head><meta charset="utf-8"/></head>
 <body style="background:${bg};margin:0;padding:16px;">
-<script src="${mermaidUrl}"></script>
 <div id="host"></div>
 </body></html>`;
       await page.setContent(html, { waitUntil: 'domcontentloaded', timeout: 60000 });
+      // Chrome refuses file:// scripts in a setContent (about:blank) page, so mermaid.min.js is injected.
+      await page.addScriptTag({ path: mermaidJsPath });
       await page.waitForFunction('window.mermaid && typeof window.mermaid.render === "function"', { timeout: 60000 });
       const svg = await page.evaluate(async (diagramCode, cfg) => {
         window.mermaid.initialize(Object.assign({ startOnLoad: false, securityLevel: 'strict' }, cfg || {}));
