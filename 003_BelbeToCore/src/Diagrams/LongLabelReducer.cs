@@ -12,7 +12,7 @@ namespace BelbeTo.Core.Diagrams
         /// Reduces long labels in subgraph titles and arrow labels. Returns the new code and a list of (shortId, originalLabel)
         /// that should be merged into the full label map so the description uses the short ID.
         /// </summary>
-        public static (string code, List<(string shortId, string label)>mappings) Reduce(string mermaidCode, int minWords = 6, int maxChars = 60)
+        public static (string ReducedContent, List<(string shortId, string label)> Mappings) Reduce(string mermaidCode, int minWords = 6, int maxChars = 60)
         {
             // Null input returns an empty string, never null, with no mappings.
             if (string.IsNullOrWhiteSpace(mermaidCode))

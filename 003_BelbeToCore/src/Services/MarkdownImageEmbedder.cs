@@ -106,6 +106,7 @@ public static class MarkdownImageEmbedder
     /// <param name="inputDirectory">Directory for resolving relative image paths.</param>
     /// <param name="warn">Optional warning sink for unresolved or unsupported images.</param>
     /// <param name="addCaption">Whether to add a figure caption for the embedded image.</param>
+    /// <param name="includeUntitledFallbackCaption">Whether an image with neither title nor alt text is captioned with its file name.</param>
     public static bool TryEmbedImage(
         DocxExporter exporter,
         string imageUrl,
@@ -113,7 +114,8 @@ public static class MarkdownImageEmbedder
         string? title,
         string? inputDirectory,
         Action<string>? warn,
-        bool addCaption = true)
+        bool addCaption = true,
+        bool includeUntitledFallbackCaption = false)
     {
         ArgumentNullException.ThrowIfNull(exporter);
 
@@ -155,7 +157,8 @@ public static class MarkdownImageEmbedder
 
         try
         {
-            var resolvedTitle = FirstNonEmpty(title, altText);
+            var resolvedTitle = FirstNonEmpty(title, altText)
+                ?? (includeUntitledFallbackCaption ? Path.GetFileNameWithoutExtension(localPath) : null);
             var resolvedAlt = string.IsNullOrWhiteSpace(altText)
                 ? Path.GetFileName(localPath)
                 : altText;
