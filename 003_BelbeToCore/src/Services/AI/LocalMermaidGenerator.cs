@@ -79,11 +79,8 @@ public sealed class LocalMermaidGenerator : IDisposable
                 ApplyTemplate = true,
                 SystemMessage = "You convert technical text into Mermaid diagrams. Reply with one ```mermaid code block and nothing else."
             };
-            var inferenceParams = new InferenceParams
-            {
-                MaxTokens = MaxOutputTokens,
-                SamplingPipeline = new DefaultSamplingPipeline { Temperature = 0.1f, RepeatPenalty = 1.1f }
-            };
+            using var sampler = new DefaultSamplingPipeline { Temperature = 0.1f, RepeatPenalty = 1.1f };
+            var inferenceParams = new InferenceParams { MaxTokens = MaxOutputTokens, SamplingPipeline = sampler };
 
             var output = new StringBuilder();
             await foreach (var piece in executor.InferAsync(BuildPrompt(text, diagramType), inferenceParams, cancellationToken).ConfigureAwait(false))
