@@ -145,7 +145,7 @@ public static class BatchCommand
                             if (logIssues.ErrorLikeLines >= (config.Defaults?.DiagnosticsThreshold ?? 1))
                             {
                                 reporter.WriteWarning($"  Detected {logIssues.ErrorLikeLines} error-like log line(s). Preparing diagnostics case...");
-                                var diag = await diagService.AnalyzeRecentAsync(includeLogs: true, outputRoot: config.Defaults?.DiagnosticsOut);
+                                var diag = await diagService.AnalyzeRecentAsync(includeLogsZip: true, outputDirectory: config.Defaults?.DiagnosticsOut);
                                 reporter.WriteInfo($"  Diagnostics case: {diag.CaseDirectoryPath}");
                                 reporter.WriteInfo($"  Email text: {diag.EmailTextPath}");
                                 if (!string.IsNullOrEmpty(diag.LogsZipPath))
@@ -183,7 +183,7 @@ public static class BatchCommand
                         var diagService = new ErrorDiagnosticsService();
                         // Packaging diagnostics for a thrown error is also best-effort; its own
                         // failure only shows in verbose output.
-                        var diag = await diagService.AnalyzeExceptionAsync(ex, "CLI.BatchItem", includeLogs: true, outputRoot: config.Defaults?.DiagnosticsOut);
+                        var diag = await diagService.AnalyzeExceptionAsync(ex, "CLI.BatchItem", includeLogsZip: true, outputDirectory: config.Defaults?.DiagnosticsOut);
                         reporter.WriteInfo($"  Diagnostics report: {diag.ReportMarkdownPath}");
                     }
                     catch (Exception diagEx)

@@ -136,7 +136,7 @@ public static class ConvertCommand
                     if (anomalies.ErrorLikeLines >= options.DiagnosticsThreshold)
                     {
                         reporter.WriteWarning($"Detected {anomalies.ErrorLikeLines} error-like log line(s). Preparing diagnostics case...");
-                        var spoken = await diagSvc.AnalyzeRecentAsync(includeLogs: true, outputDir: options.DiagnosticsOut);
+                        var spoken = await diagSvc.AnalyzeRecentAsync(includeLogsZip: true, outputDirectory: options.DiagnosticsOut);
                         reporter.WriteInfo($"Diagnostics case: {spoken.CaseDirectoryPath}");
                         reporter.WriteInfo($"Email text: {spoken.EmailTextPath}");
                         if (!string.IsNullOrEmpty(spoken.LogsZipPath))
@@ -204,9 +204,9 @@ public static class ConvertCommand
                 // fails too, that failure shows only in verbose output and the exit code stays 1.
                 var diag = await diagService.AnalyzeExceptionAsync(
                     ex,
-                    context: "CLI.Convert",
-                    includeAttachments: true,
-                    outputDir: options.DiagnosticsOut);
+                    activity: "CLI.Convert",
+                    includeLogsZip: true,
+                    outputDirectory: options.DiagnosticsOut);
                 reporter.WriteInfo($"A diagnostics report was generated: {diag.ReportMarkdownPath}");
                 if (diag.Attachments.Count > 0)
                     reporter.WriteInfo($"Attachments: {string.Join(", ", diag.Attachments)}");

@@ -17,7 +17,7 @@ public static class DiagnoseCommand
             // itself is not used afterwards.
             await BelbeTo.CLI.Services.LicenseExecutionGate.ResolveAsync(Console.WriteLine, Console.WriteLine);
             var svc = new ErrorDiagnosticsService();
-            var spoken = await svc.AnalyzeRecentAsync(includeLogs: includeLogs, outputDir: outputDir);
+            var spoken = await svc.AnalyzeRecentAsync(includeLogsZip: includeLogs, outputDirectory: outputDir);
 
             Console.WriteLine("AI Diagnostics Summary:");
             Console.WriteLine($"Subject: {spoken.Summary.Subject}");

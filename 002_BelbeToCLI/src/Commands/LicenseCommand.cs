@@ -52,7 +52,7 @@ public static class LicenseCommand
                 Console.WriteLine("Tier: Free");
                 Console.ResetColor();
 
-                if (LicenseManager.IsLicenseExpired(license))
+                if (LicenseManager.IsLicenseExpired(license, DateTime.UtcNow))
                 {
                     // The null-forgiving operators depend on IsLicenseExpired being true only when
                     // both the licence and its expiry date exist.
