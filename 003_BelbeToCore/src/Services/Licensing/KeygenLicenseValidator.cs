@@ -16,6 +16,7 @@ public class KeygenLicenseValidator : ILicenseValidator
     private readonly string _licenseFilePath;
     private KeygenLicenseData? _cachedLicenseData;
     private bool _lastKeyRejectedByServer;
+    private static string BaseUrl => Environment.GetEnvironmentVariable("BELBETOMD_LICENSE_SERVER_URL") ?? "https://api.keygen.sh/v1";
 
     public KeygenLicenseValidator(ILogger<KeygenLicenseValidator> logger)
     {
@@ -58,7 +59,7 @@ public class KeygenLicenseValidator : ILicenseValidator
             var trimmedKey = licenseKey.Trim();
             _logger.LogInformation("Validating license key with Keygen...");
             
-            var url = $"{"https://api.keygen.sh/v1"}/accounts/{"YOUR_KEYGEN_ACCOUNT_ID"}/licenses/actions/validate-key";
+            var url = $"{BaseUrl}/accounts/{"YOUR_KEYGEN_ACCOUNT_ID"}/licenses/actions/validate-key";
             
             // Create validation request
             var validationData = new
@@ -187,7 +188,7 @@ public class KeygenLicenseValidator : ILicenseValidator
     {
         try
         {
-            var url = $"{"https://api.keygen.sh/v1"}/accounts/{"YOUR_KEYGEN_ACCOUNT_ID"}/licenses/{licenseKey}";
+            var url = $"{BaseUrl}/accounts/{"YOUR_KEYGEN_ACCOUNT_ID"}/licenses/{licenseKey}";
             var response = await _httpClient.GetAsync(url);
             var responseContent = await response.Content.ReadAsStringAsync();
             
