@@ -10,7 +10,7 @@ using BelbeTo.Core.Models.AI;
 
 namespace BelbeTo.Core.Services
 {
-    public partial class ErrorDiagnosticsService
+    public class ErrorDiagnosticsService
     {
         private readonly ILocalModelManager _modelManager;
         private readonly IGpuCapabilityDetector _gpuDetector;
