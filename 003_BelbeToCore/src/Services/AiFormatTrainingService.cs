@@ -100,8 +100,8 @@ public class AiFormatTrainingService
                 var session = coordinator.CreateSession(profileName, paths);
                 var trained = await coordinator.TrainAsync(
                     session,
-                    trainingMode: null,
-                    collection: null,
+                    aggregationOptions: null,
+                    progress: null,
                     cancellationToken: cancellationToken,
                     captureBranding: captureBranding);
 
@@ -112,9 +112,9 @@ public class AiFormatTrainingService
                 {
                     var mergeResult = FormatProfileResult.CreateSuccess(
                         trained.TrainedProfile,
-                        extractionMethod: "style-blend",
+                        extractorUsed: "style-blend",
                         durationMs: trained.DurationMs,
-                        largeDocumentChunking: false);
+                        usedFallback: false);
                     // Branding bytes and warnings are not taken by CreateSuccess, so they are
                     // copied across after it.
                     mergeResult.BrandingTemplateBytes = trained.BrandingTemplateBytes;
@@ -150,9 +150,9 @@ public class AiFormatTrainingService
 
         var result = FormatProfileResult.CreateSuccess(
             finalProfile,
-            extractionMethod: "style-extract",
+            extractorUsed: "style-extract",
             durationMs: 0,
-            largeDocumentChunking: false);
+            usedFallback: false);
 
         if (captureBranding)
         {

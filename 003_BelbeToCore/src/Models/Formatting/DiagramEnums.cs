@@ -67,5 +67,10 @@ public enum MermaidTheme
 /// </summary>
 public enum PlaceholderKind
 {
-    DocumentTitle
+    DocumentTitle,
+    Subtitle,
+    Author,
+    Client,
+    Version,
+    Status
 }

@@ -503,6 +503,9 @@ public sealed partial class BrandingApplicator
         }
     }
 
+    private static T? ResolvePart<T>(MainDocumentPart mainPart, string? relationshipId) where T : OpenXmlPart
+        => !string.IsNullOrEmpty(relationshipId) && mainPart.TryGetPartById(relationshipId, out var part) ? part as T : null;
+
     private static void ApplyHeaderFooterReferences(
         SectionProperties section,
         Dictionary<HeaderFooterValues, string> headerRelIds,

@@ -550,6 +550,9 @@ public partial class BrandingExtractor
         return capture;
     }
 
+    private static T? ResolvePart<T>(MainDocumentPart mainPart, string? relationshipId) where T : OpenXmlPart
+        => !string.IsNullOrEmpty(relationshipId) && mainPart.TryGetPartById(relationshipId, out var part) ? part as T : null;
+
     private static void MarkPresence(HeaderFooterCapture capture, HeaderFooterValues? type, bool isHeader)
     {
         if (type == HeaderFooterValues.First)
