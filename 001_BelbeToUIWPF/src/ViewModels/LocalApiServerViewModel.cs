@@ -508,7 +508,7 @@ namespace BelbeTo.UI.WPF.ViewModels
                 var running = await _host.RefreshRunningStateAsync(
                     host,
                     port,
-                    adoptFallbackPort: false,
+                    useHttps: false,
                     true).ConfigureAwait(false);
 
                 await Application.Current.Dispatcher.InvokeAsync(() =>
@@ -899,7 +899,7 @@ namespace BelbeTo.UI.WPF.ViewModels
 
                 var bindValidation = PrivateNetworkAccess.ValidateBindHost(
                     string.IsNullOrWhiteSpace(BindAddress) ? HostName : BindAddress,
-                    enterprisePrivateMode: true);
+                    requireLocalInterface: true);
 
                 if (!bindValidation.Success)
                 {

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows.Input;
 using BelbeTo.Core.Conversion;
+using BelbeTo.Core.Services;
 using BelbeTo.UI.WPF.Commands;
 using BelbeTo.UI.WPF.Services;
 using WpfApplication = System.Windows.Application;
@@ -237,8 +238,8 @@ namespace BelbeTo.UI.WPF.ViewModels
                     running = await BelbeTo.UI.WPF.Services.LocalApiProcessHost.Shared.RefreshRunningStateAsync(
                         hostName,
                         port,
-                        getProbe: false,
-                        waitForHealth: false).ConfigureAwait(false);
+                        useHttps: false,
+                        raiseEvent: false).ConfigureAwait(false);
                 }
 
                 // ConfigureAwait(false) means this continues off the UI thread, so the result is
@@ -1481,7 +1482,7 @@ namespace BelbeTo.UI.WPF.ViewModels
                 AppendLog("Preparing feedback/issue report from recent logs...", LogLevel.Info);
 
                 // Analyze recent entries and open the combined report dialog
-                await _errorReportingService.AnalyzeRecentAsync(openDialogIfFound: false);
+                await _errorReportingService.AnalyzeRecentAsync(openLogFile: false);
 
                 AppendLog("Report dialog closed.", LogLevel.Info);
             }
