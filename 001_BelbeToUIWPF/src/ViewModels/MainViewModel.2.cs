@@ -5,7 +5,6 @@ using BelbeTo.UI.WPF;
 using BelbeTo.UI.WPF.Models;
 using BelbeTo.UI.WPF.Services;
 using BelbeTo.Core;
-using BelbeTo.Core.Enterprise.Diagrams;
 using BelbeTo.Core.Models;
 using BelbeTo.Core.Services;
 using DocumentFormat.OpenXml.Packaging;
