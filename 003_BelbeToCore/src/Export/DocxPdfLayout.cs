@@ -133,7 +133,7 @@ internal sealed class DocxPdfLayout
         {
             foreach (var paragraph in group)
             {
-                paragraph.Render(innerColumn, spaceBefore: false);
+                paragraph.Render(innerColumn, applyOwnBox: false);
             }
         });
     }
