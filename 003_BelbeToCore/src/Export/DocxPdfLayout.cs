@@ -899,7 +899,7 @@ internal sealed class DocxPdfLayout
         var markerText = isBullet
             ? text
             : text.Replace($"%{level + 1}", ListStyleFormatter.FormatOrderedNumber(
-                ordinal, levelDefinition.NumberingFormat?.Val?.Value.ToString()));
+                ordinal, levelDefinition.NumberingFormat?.Val?.InnerText));
 
         return new PdfListMarker(
             markerText,

@@ -87,7 +87,7 @@ internal sealed record ResolvedPdfStyle(
 
         var spacing = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.SpacingBetweenLines>();
         var indentation = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Indentation>();
-        var justification = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Justification>()?.Val?.Value.ToString();
+        var justification = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Justification>()?.Val?.InnerText;
         var shading = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Shading>();
 
         // Overwrite background if shading exists

@@ -21,16 +21,20 @@ public static class ListStyleFormatter
     /// <summary>
     /// Formats the marker of the n-th item (1-based), e.g. "3.", "c)" or "iv.".
     /// </summary>
-    public static string FormatOrderedMarker(int number, ListStyleDefinition.OrderedListConfig config)
+    public static string FormatOrderedMarker(int number, ListStyleDefinition.OrderedListConfig config) =>
+        FormatOrderedNumber(number, config.NumberFormat) + (config.NumberSuffix ?? string.Empty);
+
+    /// <summary>
+    /// Writes a 1-based number in an ordered format; an unknown or missing format gives decimal.
+    /// </summary>
+    public static string FormatOrderedNumber(int number, string? numberFormat)
     {
-        var format = config.NumberFormat ?? "Decimal";
-        string text;
-        if (format.Equals("LowerLetter", StringComparison.OrdinalIgnoreCase)) text = ToLetters(number).ToLowerInvariant();
-        else if (format.Equals("UpperLetter", StringComparison.OrdinalIgnoreCase)) text = ToLetters(number);
-        else if (format.Equals("LowerRoman", StringComparison.OrdinalIgnoreCase)) text = ToRoman(number).ToLowerInvariant();
-        else if (format.Equals("UpperRoman", StringComparison.OrdinalIgnoreCase)) text = ToRoman(number);
-        else text = number.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        return text + (config.NumberSuffix ?? string.Empty);
+        var format = numberFormat ?? "Decimal";
+        if (format.Equals("LowerLetter", StringComparison.OrdinalIgnoreCase)) return ToLetters(number).ToLowerInvariant();
+        if (format.Equals("UpperLetter", StringComparison.OrdinalIgnoreCase)) return ToLetters(number);
+        if (format.Equals("LowerRoman", StringComparison.OrdinalIgnoreCase)) return ToRoman(number).ToLowerInvariant();
+        if (format.Equals("UpperRoman", StringComparison.OrdinalIgnoreCase)) return ToRoman(number);
+        return number.ToString(System.Globalization.CultureInfo.InvariantCulture);
     }
 
     /// <summary>
