@@ -48,7 +48,7 @@ public class MermaidCliRenderer
             return false;
 
         bool toSvg = string.Equals(Path.GetExtension(outputPath), ".svg", StringComparison.OrdinalIgnoreCase);
-        // The worker runs in the node_modules folder, so it is given a full path.
+        // The worker runs in the folder that holds node_modules, so it is given a full path.
         string svgPath = toSvg ? Path.GetFullPath(outputPath) : Path.Combine(Path.GetTempPath(), "BelbeToMD", "render-" + Guid.NewGuid().ToString("N") + ".svg");
         string theme = (style?.MermaidConfig?.Theme ?? MermaidTheme.Neutral).ToString().ToLowerInvariant();
 
