@@ -7,7 +7,6 @@ public enum MarkdownBlockType
 {
     Paragraph,
     Heading,
-    List,
     UnorderedList,
     OrderedList,
     CodeBlock,

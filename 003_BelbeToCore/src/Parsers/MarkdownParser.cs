@@ -77,7 +77,7 @@ public class MarkdownParser
             ParagraphBlock paragraph => ConvertParagraphBlock(paragraph),
             ListBlock list => new MarkdownBlock
             {
-                Type = list.IsOrdered ? MarkdownBlockType.OrderedList : MarkdownBlockType.List,
+                Type = list.IsOrdered ? MarkdownBlockType.OrderedList : MarkdownBlockType.UnorderedList,
                 Content = ExtractListContent(list),
                 ListItems = ExtractListItems(list, 0),
                 LineNumber = list.Line + 1
