@@ -66,7 +66,7 @@ public static class ApiNetworkPolicy
             ? options.BindAddress!
             : options.HostName;
 
-        var bindValidation = PrivateNetworkAccess.ValidateBindHost(bindCandidate, requirePrivateAddress: true);
+        var bindValidation = PrivateNetworkAccess.ValidateBindHost(bindCandidate, requireLocalInterface: true);
         if (!bindValidation.Success || bindValidation.Address is null)
         {
             throw new InvalidOperationException(
@@ -101,7 +101,7 @@ public static class ApiNetworkPolicy
         {
             // The advertised name only has to validate, not be a private address. A failure stops
             // startup.
-            var hostValidation = PrivateNetworkAccess.ValidateBindHost(options.HostName, requirePrivateAddress: false);
+            var hostValidation = PrivateNetworkAccess.ValidateBindHost(options.HostName, requireLocalInterface: false);
             if (!hostValidation.Success)
             {
                 throw new InvalidOperationException(
