@@ -6,8 +6,8 @@ namespace BelbeTo.Api.Services;
 public sealed record ResolvedStyle(string Name, string DiagramContext);
 
 /// <summary>
-/// <see cref="IStyleCatalog"/> over the format profiles (built-in and saved). Names match
-/// case-insensitively; the diagram context comes from the profile, "General" when it names none.
+/// <see cref="IStyleCatalog"/> over the format profiles (built-in and saved). Keys and profile
+/// names match case-insensitively; the diagram context comes from the profile, "General" when it names none.
 /// </summary>
 public sealed class FormatProfileStyleCatalog : IStyleCatalog
 {
@@ -31,8 +31,10 @@ public sealed class FormatProfileStyleCatalog : IStyleCatalog
         var trimmed = requestedName.Trim();
         try
         {
-            var name = _profiles.GetAvailableProfiles()
-                .FirstOrDefault(n => string.Equals(n, trimmed, StringComparison.OrdinalIgnoreCase));
+            // Profile keys first, then the display names that list_styles shows (such as
+            // "Technical Documentation" for the key "Technical").
+            var name = _profiles.GetAvailableProfiles().FirstOrDefault(n => string.Equals(n, trimmed, StringComparison.OrdinalIgnoreCase))
+                ?? _profiles.GetAllProfiles().Select(p => p.Name).FirstOrDefault(n => string.Equals(n, trimmed, StringComparison.OrdinalIgnoreCase));
             if (name is null)
             {
                 return false;
