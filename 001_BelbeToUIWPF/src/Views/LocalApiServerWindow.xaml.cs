@@ -5,7 +5,7 @@ namespace BelbeTo.UI.WPF.Views;
 public partial class LocalApiServerWindow : Window
 {
     /// <summary>
-    /// Window with an empty grid; it has no server logic of its own.
+    /// View only: the LocalApiServerViewModel set as DataContext holds the server logic.
     /// </summary>
     public LocalApiServerWindow()
     {

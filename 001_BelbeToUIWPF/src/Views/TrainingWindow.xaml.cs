@@ -1,4 +1,5 @@
 using System.Windows;
+using BelbeTo.UI.WPF.ViewModels;
 
 namespace BelbeTo.UI.WPF.Views;
 
@@ -10,5 +11,12 @@ public partial class TrainingWindow : Window
     public TrainingWindow()
     {
         InitializeComponent();
+    }
+
+    // Word documents dropped anywhere on the window join the training list.
+    private void OnDrop(object sender, DragEventArgs e)
+    {
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] files && DataContext is TrainingViewModel viewModel)
+            viewModel.AddDocumentsFromDrop(files);
     }
 }
