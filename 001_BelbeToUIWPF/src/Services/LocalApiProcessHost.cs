@@ -552,11 +552,11 @@ public sealed class LocalApiProcessHost : IDisposable
             Path.GetFullPath(Path.Combine(
                 baseDir,
                 "..", "..", "..", "..",
-                "BelbeTo.Api", "bin", "Debug", "net10.0", "BelbeTo.Api.exe")),
+                "004_Api", "bin", "Debug", "net10.0", "BelbeTo.Api.exe")),
             Path.GetFullPath(Path.Combine(
                 baseDir,
                 "..", "..", "..", "..",
-                "BelbeTo.Api", "bin", "Release", "net10.0", "BelbeTo.Api.exe"))
+                "004_Api", "bin", "Release", "net10.0", "BelbeTo.Api.exe"))
         ];
 
         // The installed copy next to the app is preferred; the Debug and Release build output

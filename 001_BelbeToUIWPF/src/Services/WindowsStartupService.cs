@@ -90,8 +90,8 @@ public static class WindowsStartupService
         var candidates = new[]
         {
             Path.Combine(appDir, "BelbeTo.Api.exe"),
-            Path.GetFullPath(Path.Combine(appDir, "..", "..", "..", "..", "BelbeTo.Api", "bin", "Debug", "net10.0", "BelbeTo.Api.exe")),
-            Path.GetFullPath(Path.Combine(appDir, "..", "..", "..", "..", "BelbeTo.Api", "bin", "Release", "net10.0", "BelbeTo.Api.exe"))
+            Path.GetFullPath(Path.Combine(appDir, "..", "..", "..", "..", "004_Api", "bin", "Debug", "net10.0", "BelbeTo.Api.exe")),
+            Path.GetFullPath(Path.Combine(appDir, "..", "..", "..", "..", "004_Api", "bin", "Release", "net10.0", "BelbeTo.Api.exe"))
         };
         // Returns null when no candidate exists; TryEnable checks for that.
         return candidates.FirstOrDefault(File.Exists)!;
