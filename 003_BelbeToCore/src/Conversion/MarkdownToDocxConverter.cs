@@ -1361,7 +1361,8 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                     var desc = parts[1].Trim();
                     if (!string.IsNullOrWhiteSpace(desc)
                         && !desc.Equals("TB", StringComparison.OrdinalIgnoreCase) 
-                        && !desc.Equals("LR", StringComparison.OrdinalIgnoreCase))
+                        && !desc.Equals("LR", StringComparison.OrdinalIgnoreCase)
+                        && !new[] { "TD", "BT", "RL" }.Contains(desc, StringComparer.OrdinalIgnoreCase))
                     {
                         return desc;
                     }
