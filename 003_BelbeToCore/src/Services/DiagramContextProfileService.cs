@@ -243,6 +243,16 @@ public class DiagramContextProfileService
             }
         }
 
+        // The system defaults answer last, so a saved profile with the same name takes their place.
+        var systemProfile = DiagramContextProfile.CreateAllSystemDefaults()
+            .FirstOrDefault(p => string.Equals(p.ProfileName, profileName, StringComparison.OrdinalIgnoreCase));
+        if (systemProfile != null)
+        {
+            systemProfile.EnsureCatalogCoverage();
+            _cache[profileName] = systemProfile;
+            return systemProfile;
+        }
+
         throw new FileNotFoundException(
             $"Diagram context profile '{profileName}' not found in Local AppData or Enterprise library.");
     }
