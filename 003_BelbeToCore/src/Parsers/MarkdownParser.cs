@@ -245,7 +245,7 @@ public class MarkdownParser
                 case EmphasisInline emphasis:
                     // Preserve markdown formatting markers
                     if (emphasis.DelimiterCount == 2)
-                        text.Append("**"); // Bold
+                        text.Append(emphasis.DelimiterChar == '~' ? "~~" : "**"); // Strikethrough or bold
                     else
                         text.Append("*"); // Italic
 
@@ -260,7 +260,7 @@ public class MarkdownParser
                     }
 
                     if (emphasis.DelimiterCount == 2)
-                        text.Append("**");
+                        text.Append(emphasis.DelimiterChar == '~' ? "~~" : "**");
                     else
                         text.Append("*");
                     break;

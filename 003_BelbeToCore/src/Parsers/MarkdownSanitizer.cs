@@ -147,9 +147,7 @@ public class MarkdownSanitizer
         bool anyHasBullet = indices.Any(i => 
         {
             var t = lines[i].Trim();
-            // Matched lines start with "**", which already passes StartsWith("*"), so this check
-            // is always true and no bullet is ever added.
-            return t.StartsWith("-") || t.StartsWith("*") || Regex.IsMatch(t, @"^\d+\.");
+            return t.StartsWith("-") || t.StartsWith("* ") || Regex.IsMatch(t, @"^\d+\.");
         });
 
         if (anyHasBullet) return; // Mixed mode, safer to leave alone
