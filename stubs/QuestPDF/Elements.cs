@@ -151,13 +151,13 @@ internal sealed class Constrained(float maxWidth, float maxHeight) : Container
         base.OnDraw(ctx, SKRect.Create(area.Left, area.Top, Math.Min(area.Width, maxWidth), Math.Min(area.Height, maxHeight)));
 }
 
-/// <summary>Moves the child to the next page when less than the given height of it would fit here.</summary>
+/// <summary>Moves the child to the next page when it does not fit whole and less than the given height is left here.</summary>
 internal sealed class EnsureSpace(float minHeight) : Container
 {
     protected override SpacePlan OnMeasure(RenderContext ctx, float width, float height)
     {
         var plan = Inner.Measure(ctx, width, height);
-        return plan.Kind == SpaceKind.Partial && plan.Height < minHeight ? SpacePlan.Wrap : plan;
+        return plan.Kind == SpaceKind.Partial && height < minHeight ? SpacePlan.Wrap : plan;
     }
 }
 
@@ -377,7 +377,7 @@ internal sealed class Image(SKImage image) : Element
         if (width <= 0 || height <= 0)
             return SpacePlan.Wrap;
         var size = Target(width, height);
-        return size.Height > height + Epsilon || size.Width < 1 || size.Height < 1
+        return size.Height > height + Epsilon
             ? SpacePlan.Wrap
             : SpacePlan.Full(size.Width, size.Height);
     }
