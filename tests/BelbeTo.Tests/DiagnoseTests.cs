@@ -21,7 +21,8 @@ public class DiagnoseTests : IDisposable
         var log = Path.Combine(logs, $"diagtest-{Guid.NewGuid():N}.log");
         File.WriteAllLines(log, new[] { "FIRST-MARKER" }.Concat(Enumerable.Range(0, 400).Select(i => $"line {i}")).Append("LAST-MARKER"));
         File.SetLastWriteTimeUtc(log, DateTime.UtcNow.AddDays(1));
-        var start = DateTime.Now.AddSeconds(-1);
+        // The service names its temporary zip by the second and fails on one left there by an earlier run.
+        DeleteTemporaryZips();
         try
         {
             Assert.Equal(0, await DiagnoseCommand.ExecuteAsync(true, _dir, false, false));
@@ -40,10 +41,14 @@ public class DiagnoseTests : IDisposable
         finally
         {
             File.Delete(log);
-            // The service leaves its temporary zip (named by the second) in the temp folder.
-            for (var t = start; t <= DateTime.Now.AddSeconds(1); t = t.AddSeconds(1))
-                File.Delete(Path.Combine(Path.GetTempPath(), $"BelbeToMD_Logs_{t:yyyyMMdd_HHmmss}.zip"));
+            DeleteTemporaryZips();
         }
+    }
+
+    private static void DeleteTemporaryZips()
+    {
+        foreach (var zip in Directory.GetFiles(Path.GetTempPath(), "BelbeToMD_Logs_*.zip"))
+            File.Delete(zip);
     }
 
     [Fact]
