@@ -1,5 +1,5 @@
 // Stand-in for MaterialDesignThemes.Wpf: PackIcon, drawn as a plain document glyph in its
-// Foreground (no caller sets an icon kind).
+// Foreground whatever icon Kind is named (the stand-in ships no icon set).
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -9,6 +9,16 @@ namespace MaterialDesignThemes.Wpf;
 public class PackIcon : Control
 {
     private static readonly Geometry Glyph = Geometry.Parse("M6,2 H14 L20,8 V22 H6 Z M14,2 V8 H20");
+
+    public static readonly DependencyProperty KindProperty =
+        DependencyProperty.Register(nameof(Kind), typeof(string), typeof(PackIcon));
+
+    /// <summary>The icon's name, as the view models give it.</summary>
+    public string? Kind
+    {
+        get => (string?)GetValue(KindProperty);
+        set => SetValue(KindProperty, value);
+    }
 
     static PackIcon()
     {

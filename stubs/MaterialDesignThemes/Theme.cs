@@ -16,12 +16,14 @@ public class Theme
 {
     internal Color Paper { get; private set; } = Color.FromRgb(0xFA, 0xFA, 0xFA);
     internal Color Body { get; private set; } = Color.FromRgb(0x00, 0x00, 0x00);
+    internal Color Card { get; private set; } = Color.FromRgb(0xFF, 0xFF, 0xFF);
 
     public void SetBaseTheme(BaseTheme baseTheme)
     {
         var dark = baseTheme == BaseTheme.Dark;
         Paper = dark ? Color.FromRgb(0x30, 0x30, 0x30) : Color.FromRgb(0xFA, 0xFA, 0xFA);
         Body = dark ? Color.FromRgb(0xFF, 0xFF, 0xFF) : Color.FromRgb(0x00, 0x00, 0x00);
+        Card = dark ? Color.FromRgb(0x42, 0x42, 0x42) : Color.FromRgb(0xFF, 0xFF, 0xFF);
     }
 
     internal static Theme FromResources(ResourceDictionary resources)
@@ -51,5 +53,6 @@ public class PaletteHelper
         if (resources is null) return;
         resources["MaterialDesignPaper"] = new SolidColorBrush(theme.Paper);
         resources["MaterialDesignBody"] = new SolidColorBrush(theme.Body);
+        resources["MaterialDesignCardBackground"] = new SolidColorBrush(theme.Card);
     }
 }

@@ -1618,7 +1618,7 @@ namespace BelbeTo.UI.WPF.ViewModels
                         var options = new Core.Models.ConversionOptions
                         {
                             FormatProfileName = SelectedFormatProfile,
-                            DiagramContextProfileName = null, // deprecated - policy lives in style YAML
+                            DiagramContextProfileName = SelectedDocumentContext,
                             EnableAiCaptions = EnableAiCaptions,
                             OpenAiApiKey = OpenAiApiKey,
                             FollowMarkdownLinks = FollowLinkedFiles,
