@@ -379,6 +379,7 @@ namespace BelbeTo.UI.WPF.ViewModels
                     // Never persist a stale value: a half-typed name like "De"
                     // must not poison the profile for "Default".
                     _defaultDiagramContext = ResolveAiDiagramPolicyFromTemplate(value);
+                    OnPropertyChanged(nameof(DefaultDiagramContext));
                     // Only a name found in AvailableStyles becomes the fallback, so
                     // BuildHostSettingsForSync never falls back to a partial name.
                     if (IsKnownStyle(value))
