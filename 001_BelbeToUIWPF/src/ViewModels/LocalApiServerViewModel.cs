@@ -1338,6 +1338,7 @@ namespace BelbeTo.UI.WPF.ViewModels
                         ? ResolveAiDiagramPolicyFromTemplate(values.DefaultStyleName)
                         : values.DefaultDiagramContext;
                     OnPropertyChanged(nameof(DefaultStyleName));
+                    OnPropertyChanged(nameof(DefaultDiagramContext));
                     changed = true;
                 }
 
