@@ -61,7 +61,10 @@ public class DiagnosticsCollector
                     foreach (var f in files)
                     {
                         // SmallestSize trades speed for a smaller attachment.
-                        archive.CreateEntryFromFile(f.FullName, f.Name, CompressionLevel.SmallestSize);
+                        var entry = archive.CreateEntry(f.Name, CompressionLevel.SmallestSize);
+                        using var src = new FileStream(f.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                        using var dst = entry.Open();
+                        src.CopyTo(dst);
                     }
                     attachments.Add(zipPath);
                 }
