@@ -135,16 +135,19 @@ public class EmailSender
             return "Paste the full report from the clipboard (Ctrl+V), then attach logs.zip from Explorer.";
         }
 
+        const string clipboardHint =
+            "\n\n---\nFull report is on the clipboard (Ctrl+V). Attach logs.zip from Explorer.";
+
         reportBody = Truncate(reportBody, GmailMaxBodyChars);
 
         if (!reportBody.Contains("clipboard", StringComparison.OrdinalIgnoreCase)
             && !reportBody.Contains("logs.zip", StringComparison.OrdinalIgnoreCase))
         {
-            reportBody = reportBody.TrimEnd() +
-                "\n\n---\nFull report is on the clipboard (Ctrl+V). Attach logs.zip from Explorer.";
+            reportBody = Truncate(reportBody, GmailMaxBodyChars - clipboardHint.Length).TrimEnd() +
+                clipboardHint;
         }
 
-        // The body is truncated again because adding the hint can push it past the limit.
+        // The body is truncated again so that it never exceeds the limit.
         return Truncate(reportBody, GmailMaxBodyChars);
     }
 
