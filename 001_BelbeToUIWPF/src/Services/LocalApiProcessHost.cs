@@ -254,7 +254,9 @@ public sealed class LocalApiProcessHost : IDisposable
                     : $"API process started (PID {_process.Id}) but health check did not succeed at {healthAddress} or {BaseUrl}.";
                 // A child that is unhealthy but alive is killed so a later start does not find a
                 // stray process holding the port.
+                string? startError = LastError;
                 await StopAsync().ConfigureAwait(false);
+                LastError = string.IsNullOrEmpty(LastError) ? startError : startError + " " + LastError;
                 return false;
             }
 
@@ -263,8 +265,9 @@ public sealed class LocalApiProcessHost : IDisposable
         }
         catch (Exception ex)
         {
-            LastError = ex.Message;
+            string? startError = ex.Message;
             await StopAsync().ConfigureAwait(false);
+            LastError = string.IsNullOrEmpty(LastError) ? startError : startError + " " + LastError;
             return false;
         }
     }
