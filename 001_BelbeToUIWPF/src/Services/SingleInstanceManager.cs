@@ -18,7 +18,7 @@ namespace BelbeTo.UI.WPF.Services
         /// separate primary instance.
         /// </summary>
         private const string MutexName = @"Local\BelbeToMD-SingleInstance-Mutex";
-        private const string PipeName = "BelbeToMD-SingleInstance-Pipe";
+        private static readonly string PipeName = "BelbeToMD-SingleInstance-Pipe-" + System.Diagnostics.Process.GetCurrentProcess().SessionId;
         private static readonly TimeSpan ClientSendTimeout = TimeSpan.FromSeconds(3);
 
         private Mutex? _mutex;
