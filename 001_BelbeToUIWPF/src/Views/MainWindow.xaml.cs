@@ -184,11 +184,11 @@ namespace BelbeTo.UI.WPF.Views
             try
             {
                 var isMaximized = WindowState == WindowState.Maximized;
-                // When maximized, Left/Top/Width/Height describe the maximized frame, so
+                // When maximized or minimized, Left/Top/Width/Height describe that frame, so
                 // RestoreBounds is saved instead. Un-maximizing after a restore then returns to
                 // the normal size. Rect.Empty means no restore bounds exist, and the current frame
                 // is used.
-                var bounds = isMaximized && RestoreBounds != Rect.Empty ? RestoreBounds : new Rect(Left, Top, Width, Height);
+                var bounds = WindowState != WindowState.Normal && RestoreBounds != Rect.Empty ? RestoreBounds : new Rect(Left, Top, Width, Height);
 
                 var state = new
                 {
