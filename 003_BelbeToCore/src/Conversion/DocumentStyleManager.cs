@@ -221,12 +221,23 @@ public class DocumentStyleManager
             ?? mainPart.AddNewPart<DocumentFormat.OpenXml.Packaging.NumberingDefinitionsPart>();
         numberingPart.Numbering ??= new Numbering();
 
-        // Numbering instance 2 is reserved for heading numbering; if any instance with that ID
-        // already exists, no abstract definition is added, even when that instance points
-        // somewhere else. The heading styles are still linked to ID 2 below.
-        if (!numberingPart.Numbering.Elements<NumberingInstance>().Any(n => n.NumberID?.Value == 2))
+        // Numbering instance 2 is used for heading numbering. If an instance with that ID already
+        // exists but holds another list, an existing heading numbering instance or a new free ID
+        // is used instead. The heading styles are linked to the chosen ID below.
+        var numbering = numberingPart.Numbering;
+        var headingNumberingId = HeadingNumberingId;
+        if (numbering.Elements<NumberingInstance>().Any(n => n.NumberID?.Value == HeadingNumberingId && !IsHeadingNumbering(numbering, n)))
         {
-            var abstractNum = new AbstractNum { AbstractNumberId = 2 };
+            headingNumberingId = numbering.Elements<NumberingInstance>().FirstOrDefault(n => IsHeadingNumbering(numbering, n))?.NumberID?.Value
+                ?? numbering.Elements<NumberingInstance>().Max(n => n.NumberID?.Value ?? 0) + 1;
+        }
+
+        if (!numbering.Elements<NumberingInstance>().Any(n => n.NumberID?.Value == headingNumberingId))
+        {
+            var abstractNumberId = headingNumberingId == HeadingNumberingId
+                ? 2
+                : numbering.Elements<AbstractNum>().Select(a => a.AbstractNumberId?.Value ?? 0).DefaultIfEmpty(0).Max() + 1;
+            var abstractNum = new AbstractNum { AbstractNumberId = abstractNumberId };
             for (var level = 0; level < MaxHeadingLevel; level++)
             {
                 // Each level's text repeats every parent counter, so level 0 gives "%1." and level
@@ -247,8 +258,8 @@ public class DocumentStyleManager
             // because numbering instances must follow all abstract definitions in the numbering
             // part.
             InsertAbstractNum(numberingPart.Numbering, abstractNum);
-            var instance = new NumberingInstance { NumberID = 2 };
-            instance.AppendChild(new AbstractNumId { Val = 2 });
+            var instance = new NumberingInstance { NumberID = headingNumberingId };
+            instance.AppendChild(new AbstractNumId { Val = abstractNumberId });
             numberingPart.Numbering.AppendChild(instance);
             numberingPart.Numbering.Save();
         }
@@ -266,15 +277,25 @@ public class DocumentStyleManager
 
             style.StyleParagraphProperties ??= new StyleParagraphProperties();
             var existingNumbering = style.StyleParagraphProperties.GetFirstChild<NumberingProperties>();
-            // Any earlier numbering link is replaced, so headings always point at instance 2 at
-            // level (heading level - 1).
+            // Any earlier numbering link is replaced, so headings always point at the heading
+            // numbering instance at level (heading level - 1).
             existingNumbering?.Remove();
             style.StyleParagraphProperties.AppendChild(new NumberingProperties(
                 new NumberingLevelReference { Val = level - 1 },
-                new NumberingId { Val = 2 }));
+                new NumberingId { Val = headingNumberingId }));
         }
 
         styles.Save();
+    }
+
+    private static bool IsHeadingNumbering(Numbering numbering, NumberingInstance instance)
+    {
+        var abstractId = instance.GetFirstChild<AbstractNumId>()?.Val?.Value;
+        var lastLevelText = numbering.Elements<AbstractNum>()
+            .FirstOrDefault(a => a.AbstractNumberId?.Value == abstractId)?
+            .Elements<Level>().FirstOrDefault(l => l.LevelIndex?.Value == MaxHeadingLevel - 1)?
+            .GetFirstChild<LevelText>()?.Val?.Value;
+        return lastLevelText == string.Join(".", Enumerable.Range(1, MaxHeadingLevel).Select(n => $"%{n}")) + ".";
     }
 
     private void AddTableOfContentsStyles(Styles styles)
