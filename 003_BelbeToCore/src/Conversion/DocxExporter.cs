@@ -193,7 +193,7 @@ namespace BelbeTo.Core.Conversion
                 {
                     // KeepNext keeps the heading on the same page as the next block, so an H1 to
                     // H3 is not left alone at the foot of a page.
-                    paragraphProperties.AppendChild(new KeepNext());
+                    paragraphProperties.KeepNext = new KeepNext();
                     _lastElementWasHeadingWithKeepNext = true; // Next element should also keep together
                 }
                 else
@@ -429,10 +429,10 @@ namespace BelbeTo.Core.Conversion
             // Keep paragraph with previous element if it had keepNext
             if (_enablePagination && _lastElementWasHeadingWithKeepNext)
             {
-                // The paragraph carries KeepNext only when a heading asked for it, but the flag is
-                // not reset here, so every following paragraph also keeps with its successor until
-                // another block clears it.
+                // The paragraph carries KeepNext only when a heading asked for it, and the flag is
+                // reset here, so only the first paragraph after the heading keeps with its successor.
                 paragraphProperties.AppendChild(new KeepNext());
+                _lastElementWasHeadingWithKeepNext = false;
             }
 
             paragraph.AppendChild(paragraphProperties);
@@ -473,11 +473,11 @@ namespace BelbeTo.Core.Conversion
                 {
                     // KeepLines stops a single line from splitting; KeepNext on every line but the
                     // last keeps the whole block on one page when it fits.
-                    paragraphProperties.AppendChild(new KeepLines());
+                    paragraphProperties.KeepLines = new KeepLines();
                     // Keep all code lines together with the next code line
                     if (lineIndex < lines.Length - 1)
                     {
-                        paragraphProperties.AppendChild(new KeepNext());
+                        paragraphProperties.KeepNext = new KeepNext();
                     }
                 }
 
@@ -605,7 +605,7 @@ namespace BelbeTo.Core.Conversion
                 var paraProps = _lastParagraph.ParagraphProperties;
                 if (paraProps != null && paraProps.KeepNext == null)
                 {
-                    paraProps.AppendChild(new KeepNext());
+                    paraProps.KeepNext = new KeepNext();
                 }
             }
 
@@ -828,7 +828,7 @@ namespace BelbeTo.Core.Conversion
             var mainPart = _document.MainDocumentPart ?? throw new InvalidOperationException("Main document part is null");
             
             // Add as SVG part directly - better quality and size preservation
-            var imagePart = mainPart.AddNewPart<ImagePart>("image/svg+xml");
+            var imagePart = mainPart.AddImagePart("image/svg+xml");
             using (var svgStream = new MemoryStream(svgData))
             {
                 imagePart.FeedData(svgStream);
@@ -954,19 +954,18 @@ namespace BelbeTo.Core.Conversion
                     // Keep if immediately after a heading
                     if (i == 0 && _lastElementWasHeadingWithKeepNext)
                     {
-                        // The first item ties itself to the heading; with KeepNext also applied
-                        // below, a multi-item list can carry two KeepNext elements on its first
-                        // paragraph.
-                        paragraphProperties.AppendChild(new KeepNext());
+                        // The first item ties itself to the heading; KeepNext set again below
+                        // replaces this one, so the first paragraph holds a single KeepNext.
+                        paragraphProperties.KeepNext = new KeepNext();
                     }
                     // Keep lines of each list item together
-                    paragraphProperties.AppendChild(new KeepLines());
+                    paragraphProperties.KeepLines = new KeepLines();
                     // Keep all items together (unless last)
                     if (i < items.Count - 1)
                     {
                         // Every item but the last keeps with the next, so the list stays on one
                         // page when it fits.
-                        paragraphProperties.AppendChild(new KeepNext());
+                        paragraphProperties.KeepNext = new KeepNext();
                     }
                 }
 
@@ -1033,14 +1032,14 @@ namespace BelbeTo.Core.Conversion
                     // Keep first item at level 0 after heading
                     if (item.Level == 0 && itemIndex == 0 && _lastElementWasHeadingWithKeepNext)
                     {
-                        paragraphProperties.AppendChild(new KeepNext());
+                        paragraphProperties.KeepNext = new KeepNext();
                     }
                     // Keep lines of each list item together
-                    paragraphProperties.AppendChild(new KeepLines());
+                    paragraphProperties.KeepLines = new KeepLines();
                     // Keep all items together unless last at its level and no children
                     if (itemIndex < items.Count - 1 || item.Children.Count > 0)
                     {
-                        paragraphProperties.AppendChild(new KeepNext());
+                        paragraphProperties.KeepNext = new KeepNext();
                     }
                 }
 
