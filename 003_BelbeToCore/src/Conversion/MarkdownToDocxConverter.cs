@@ -465,7 +465,7 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                         _longLabelMappings.Remove(hash);
                     
                     // Skip if already in cache (e.g., AI-generated diagrams)
-                    if (_diagramCache.ContainsKey(hash)) continue;
+                    if (_diagramCache.ContainsKey(hash) && File.Exists(Path.Combine(imagesDirectory, $"diagram_{hash}.svg"))) continue;
                     // The parser can hand the converter the same Mermaid block more than once now
                     // that AI-generated diagrams are inserted into the markdown before parsing.
                     if (!alreadySubmittedHashes.Add(hash))
@@ -581,25 +581,31 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                         if (longReduced.Mappings.Count > 0)
                         {
                             // Keep the mapping so the long labels can be listed under the diagram.
-                            _longLabelMappings[hash] = longReduced.Mappings;
+                            var reducedHash = ComputeHash(longReduced.ReducedContent);
+                            var reducedFile = Path.Combine(imagesDirectory, $"diagram_{reducedHash}.svg");
+                            _longLabelMappings[reducedHash] = longReduced.Mappings;
+                            largestMermaidBlocks.Add(reducedHash);
+                            if (style != null)
+                                _diagramStyleCache[reducedHash] = style;
                             // The block text itself is replaced, so the document body receives the
                             // reduced diagram source.
                             block.Content = longReduced.ReducedContent;
                             var finalRendered = await _mermaidRenderer.RenderAsync(
                                 block.Content,
-                                diagramFile,
+                                reducedFile,
                                 style,
                                 options.DiagramScale,
                                 cancellationToken);
 
-                            if (finalRendered && File.Exists(diagramFile) && !MermaidSvgQuality.IsMermaidErrorSvg(diagramFile))
+                            if (finalRendered && File.Exists(reducedFile) && !MermaidSvgQuality.IsMermaidErrorSvg(reducedFile))
                             {
-                                SvgForeignObjectConverter.ProcessSvgFile(diagramFile);
-                                SvgContrastEnhancer.EnsureHighContrast(diagramFile);
+                                SvgForeignObjectConverter.ProcessSvgFile(reducedFile);
+                                SvgContrastEnhancer.EnsureHighContrast(reducedFile);
+                                _diagramCache[reducedHash] = new byte[0];
                             }
-                            else if (File.Exists(diagramFile))
+                            else if (File.Exists(reducedFile))
                             {
-                                try { File.Delete(diagramFile); } catch { }
+                                try { File.Delete(reducedFile); } catch { }
                             }
                         }
                     }
