@@ -309,7 +309,7 @@ public class DiagramDetector
                         progress.Report(Math.Min(diagramProgress, 20));
                     }
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (ex is not OperationCanceledException)
                 {
                     LoggerFactory.Instance.Info($"[DiagramDetector] Failed to generate diagram for section: {ex.Message}");
                     // A failed section still advances progress, so the bar keeps moving across
@@ -323,7 +323,7 @@ public class DiagramDetector
                 }
             }
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             LoggerFactory.Instance.Info($"[DiagramDetector] AI generation failed: {ex.Message}");
         }
@@ -543,6 +543,17 @@ public class DiagramDetector
             if (trimmed.StartsWith("#"))
             {
                 currentHeading = trimmed.TrimStart('#', ' ');
+                continue;
+            }
+
+            // Skip over mermaid blocks so their closing fence is not taken as an opening fence
+            if (trimmed.StartsWith("```") && trimmed.ToLower().Contains("mermaid"))
+            {
+                i++;
+                while (i < lines.Length && !lines[i].Trim().StartsWith("```"))
+                {
+                    i++;
+                }
                 continue;
             }
 
@@ -1175,10 +1186,10 @@ public class DiagramDetector
             mermaidBuilder.AppendLine("```");
             
             // The builder ends every line with a newline, so splitting gives the fence line first
-            // and, after the closing fence, one or two trailing empty entries. Skip(1) with
-            // Take(Length - 3) keeps only the diagram body. With "\r\n" line endings the split
-            // yields extra empty entries, and Take(Length - 3) then keeps some of them.
-            var lines = mermaidBuilder.ToString().Split(new[] { '\r', '\n' });
+            // and, after the closing fence, one trailing empty entry. Skip(1) with
+            // Take(Length - 3) keeps only the diagram body. Splitting on "\r\n" as well as "\n"
+            // gives the same entries for either line ending.
+            var lines = mermaidBuilder.ToString().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
             var mermaidCode = MermaidSanitizer.Sanitize(string.Join("\n", lines.Skip(1).Take(lines.Length - 3)));
             var formattedCode = $"```mermaid\n{mermaidCode}\n```";
 
@@ -1244,7 +1255,7 @@ public class DiagramDetector
             // the text splits into 7 entries on "\n" (fence, header, 3 nodes... plus edges, fence,
             // trailing empty). Skip(1).Take(Length - 3) drops the opening fence, the closing fence
             // and the trailing empty entry.
-            var innerLines = mermaidBuilder.ToString().Split(new[] { '\r', '\n' });
+            var innerLines = mermaidBuilder.ToString().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
             var mermaidCode = MermaidSanitizer.Sanitize(string.Join("\n", innerLines.Skip(1).Take(innerLines.Length - 3)));
             var formattedCode = $"```mermaid\n{mermaidCode}\n```";
 
@@ -1358,7 +1369,7 @@ public class DiagramDetector
 
             // Here Skip(1).Take(Length - 3) strips the opening fence and the trailing fence and
             // empty entry, so only "sequenceDiagram" and its message lines reach the sanitizer.
-            var innerLines = mermaidBuilder.ToString().Split(new[] { '\r', '\n' });
+            var innerLines = mermaidBuilder.ToString().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
             var mermaidCode = MermaidSanitizer.Sanitize(string.Join("\n", innerLines.Skip(1).Take(innerLines.Length - 3)));
             var formattedCode = $"```mermaid\n{mermaidCode}\n```";
 
@@ -1412,7 +1423,7 @@ public class DiagramDetector
 
             // The fences are stripped by the same arithmetic before sanitizing, then added back
             // below, so every rule-based result has one fence pair around sanitized content.
-            var innerLines = mermaidBuilder.ToString().Split(new[] { '\r', '\n' });
+            var innerLines = mermaidBuilder.ToString().Split(new[] { "\r\n", "\n" }, StringSplitOptions.None);
             var mermaidCode = MermaidSanitizer.Sanitize(string.Join("\n", innerLines.Skip(1).Take(innerLines.Length - 3)));
             var formattedCode = $"```mermaid\n{mermaidCode}\n```";
 
