@@ -42,6 +42,8 @@ namespace BelbeTo.Core.Diagrams
                 if (match.Success)
                 {
                     string title = match.Groups[1].Value.Trim();
+                    var idWithTitle = Regex.Match(title, @"^(\w+)\s*\[(.+)\]$");
+                    if (idWithTitle.Success) title = idWithTitle.Groups[2].Value.Trim();
                     string[] words = Regex.Split(title, @"\s+");
                     if (words.Length >= minWords || title.Length > maxChars)
                     {
@@ -54,8 +56,8 @@ namespace BelbeTo.Core.Diagrams
                         mappings.Add((shortId, title));
                         
                         // The rewritten line loses its original indentation and keeps only
-                        // "subgraph" and the short id.
-                        lines[i] = Regex.Replace(lines[i], @"^\s*subgraph\s+(.+)$", "subgraph " + shortId, RegexOptions.IgnoreCase);
+                        // "subgraph", any explicit id and the short id.
+                        lines[i] = Regex.Replace(lines[i], @"^\s*subgraph\s+(.+)$", "subgraph " + (idWithTitle.Success ? idWithTitle.Groups[1].Value + "[" + shortId + "]" : shortId), RegexOptions.IgnoreCase);
                     }
                 }
             }
@@ -132,7 +134,7 @@ namespace BelbeTo.Core.Diagrams
 
             int edgeIndex = 1;
 
-            // Arrow labels |...| (e.g. A -->|Very long label| B) are removed; long ones go to the mapping
+            // Arrow labels |...| (e.g. A -->|Very long label| B): long ones are replaced by a short id that goes to the mapping
             updatedCode = Regex.Replace(updatedCode, @"(-->|--)\|([^|]+)\|", m =>
             {
                 string arrow = m.Groups[1].Value;
@@ -147,34 +149,34 @@ namespace BelbeTo.Core.Diagrams
                 {
                     mappings.Add((shortId, label));
                 }
-                return arrow;
+                return $"{arrow}|{shortId}|";
             }, RegexOptions.Compiled);
 
-            // Inline edge labels (e.g. A -- label --> B) are removed; long ones go to the mapping
-            updatedCode = Regex.Replace(updatedCode, @"--\s+([^>-][^>\-]*?)\s+-->", m =>
+            // Inline edge labels (e.g. A -- label --> B) become pipe labels; long ones are replaced by a short id that goes to the mapping
+            updatedCode = Regex.Replace(updatedCode, @"--[ \t]+([^>\-\n][^>\-\n]*?)[ \t]+-->", m =>
             {
                 string label = m.Groups[1].Value.Trim();
                 if (Regex.Split(label, @"\s+").Length >= Math.Max(4, minWords - 2) || label.Length > Math.Max(40, maxChars - 20))
                 {
                     string shortId = $"E{edgeIndex++}";
                     mappings.Add((shortId, label));
-                    return $"-->";
+                    return $"-->|{shortId}|";
                 }
-                return "-->";
+                return $"-->|{label}|";
             }, RegexOptions.Compiled);
 
-            // Plain inline labels are likewise always dropped, and edge ids continue from the same
-            // counter.
-            updatedCode = Regex.Replace(updatedCode, @"--\s+([^>-][^>\-]*?)\s+--", m =>
+            // Plain inline labels (e.g. A -- label --- B) likewise become pipe labels on the open
+            // link, and edge ids continue from the same counter.
+            updatedCode = Regex.Replace(updatedCode, @"--[ \t]+([^>\-\n][^>\-\n]*?)[ \t]+(---+)", m =>
             {
                 string label = m.Groups[1].Value.Trim();
                 if (Regex.Split(label, @"\s+").Length >= Math.Max(4, minWords - 2) || label.Length > Math.Max(40, maxChars - 20))
                 {
                     string shortId = $"E{edgeIndex++}";
                     mappings.Add((shortId, label));
-                    return "--"; 
+                    return $"{m.Groups[2].Value}|{shortId}|";
                 }
-                return "--";
+                return $"{m.Groups[2].Value}|{label}|";
             }, RegexOptions.Compiled);
 
             return (updatedCode, mappings);
