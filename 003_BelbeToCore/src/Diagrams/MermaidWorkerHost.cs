@@ -509,13 +509,18 @@ main().catch((err) => failReady(err));
                 }
 
                 // A process that is alive but whose ready event has not arrived yet does not count
-                // as started. In that case a concurrent caller launches a second process, which
-                // replaces _process and _readyTcs.
+                // as started. In that case a concurrent caller waits on the same ready event
+                // instead of launching a second process.
                 if (_process != null && !_process.HasExited && _stdin != null && _wasStarted)
                 {
                     return true;
                 }
 
+                if (_process != null && !_process.HasExited && _stdin != null && _readyTcs != null)
+                {
+                    ready = _readyTcs;
+                }
+                else
                 try
                 {
                     Directory.CreateDirectory(userDataDir);
@@ -709,6 +714,15 @@ main().catch((err) => failReady(err));
             catch (Exception ex)
             {
                 Log("ReadStdoutLoop ended: " + ex.Message);
+            }
+
+            // A reader whose process is no longer the current one leaves the current state alone.
+            lock (Sync)
+            {
+                if (!ReferenceEquals(_process, process))
+                {
+                    return;
+                }
             }
 
             // Has no effect if the ready wait already completed. This is the first answer only if
