@@ -64,17 +64,17 @@ internal sealed record ResolvedPdfStyle(
         // keeps the current size.
         var parsedSize = int.TryParse(size, out var halfPoints) ? halfPoints / 2f : FontSizePoints;
 
-        // Emphasis flags only accumulate. The mere presence of an element turns a flag on, and
-        // nothing here turns one off.
+        // An emphasis element turns its flag on unless its value explicitly turns it off. A missing
+        // element keeps the current flag.
         return this with
         {
             FontFamily = font,
             FontSizePoints = parsedSize,
             Color = string.IsNullOrWhiteSpace(color) || color == "auto" ? Color : "#" + color.TrimStart('#'),
-            Bold = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Bold>() is not null || Bold,
-            Italic = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Italic>() is not null || Italic,
-            Underline = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Underline>() is not null || Underline,
-            Strike = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Strike>() is not null || Strike
+            Bold = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Bold>() is { } b ? (b.Val?.Value ?? true) : Bold,
+            Italic = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Italic>() is { } i ? (i.Val?.Value ?? true) : Italic,
+            Underline = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Underline>() is { } u ? u.Val?.Value != UnderlineValues.None : Underline,
+            Strike = properties.GetFirstChild<DocumentFormat.OpenXml.Wordprocessing.Strike>() is { } s ? (s.Val?.Value ?? true) : Strike
         };
     }
 
