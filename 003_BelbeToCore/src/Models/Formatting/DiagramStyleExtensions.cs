@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace BelbeTo.Core.Models.Formatting
 {
     /// <summary>
@@ -29,8 +31,8 @@ namespace BelbeTo.Core.Models.Formatting
                 BackgroundColor = adjustedStyle.BackgroundColor,
                 WrapLabels = adjustedStyle.WrapLabels,
                 LabelMaxLength = adjustedStyle.LabelMaxLength,
-                MermaidConfig = adjustedStyle.MermaidConfig ?? MermaidConfigDefinition.CreateDefault(),
-                ThemeVariables = adjustedStyle.ThemeVariables ?? MermaidThemeVariablesDefinition.CreateNeutral(),
+                MermaidConfig = DeepCopy(adjustedStyle.MermaidConfig) ?? MermaidConfigDefinition.CreateDefault(),
+                ThemeVariables = DeepCopy(adjustedStyle.ThemeVariables) ?? MermaidThemeVariablesDefinition.CreateNeutral(),
                 Template = adjustedStyle.Template,
                 NodeStyles = new Dictionary<string, string>(adjustedStyle.NodeStyles),
                 EdgeStyles = new Dictionary<string, string>(adjustedStyle.EdgeStyles),
@@ -78,6 +80,11 @@ namespace BelbeTo.Core.Models.Formatting
             newStyle.MermaidConfig.Sequence.NoteMargin = newStyle.MermaidConfig.Sequence.NoteMargin + (4 * attempt);
 
             return newStyle;
+        }
+
+        private static T DeepCopy<T>(T value)
+        {
+            return JsonSerializer.Deserialize<T>(JsonSerializer.Serialize(value));
         }
     }
 }
