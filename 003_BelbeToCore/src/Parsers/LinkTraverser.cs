@@ -224,6 +224,10 @@ public class LinkTraverser
                 {
                     // Normalize path separators for HTML compatibility
                     resolvedPath = resolvedPath.Replace("\\", "/");
+                    if (resolvedPath.Contains(' '))
+                    {
+                        return $"![{alt}](<{resolvedPath}>)";
+                    }
                     return $"![{alt}]({resolvedPath})";
                 }
             }
