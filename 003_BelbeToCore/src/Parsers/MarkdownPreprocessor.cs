@@ -51,8 +51,9 @@ public class MarkdownPreprocessor
         {
             string currentLine = lines[i];
             // A table line is one whose trimmed text starts and ends with a pipe and has either an
-            // inner pipe or a separator shape, so "|a|" alone is not a table line.
-            bool isTableLine = IsTableLine(currentLine);
+            // inner pipe or a separator shape, or a pipe row joined to a separator row, so "|a|"
+            // alone is not a table line.
+            bool isTableLine = IsTableLineAt(lines, i);
 
             // Check if this is the start of a table
             if (isTableLine && i > 0)
@@ -61,7 +62,7 @@ public class MarkdownPreprocessor
                 // inserted after one table never suppresses the check before the next.
                 string previousLine = lines[i - 1];
                 bool previousIsBlank = string.IsNullOrWhiteSpace(previousLine);
-                bool previousIsTable = IsTableLine(previousLine);
+                bool previousIsTable = IsTableLineAt(lines, i - 1);
 
                 // If previous line is not blank and not part of a table, add blank line
                 if (!previousIsBlank && !previousIsTable)
@@ -81,7 +82,7 @@ public class MarkdownPreprocessor
             {
                 string nextLine = lines[i + 1];
                 bool nextIsBlank = string.IsNullOrWhiteSpace(nextLine);
-                bool nextIsTable = IsTableLine(nextLine);
+                bool nextIsTable = IsTableLineAt(lines, i + 1);
 
                 // If this is the end of a table and next line is not blank, add blank line
                 if (!nextIsBlank && !nextIsTable && !string.IsNullOrWhiteSpace(nextLine))
@@ -101,6 +102,26 @@ public class MarkdownPreprocessor
         // AppendLine leaves a trailing newline after the last line; trimming every trailing CR and
         // LF also drops any blank lines the input ended with, so "a\n\n" comes back as "a".
         return result.ToString().TrimEnd('\r', '\n');
+    }
+
+    /// <summary>
+    /// Determines if the line at index is part of a markdown table, counting single-column
+    /// pipe rows that belong to a table with a separator row.
+    /// </summary>
+    private static bool IsTableLineAt(string[] lines, int index)
+    {
+        if (IsTableLine(lines[index]))
+            return true;
+
+        static bool IsPipeRow(string l) { string t = l.Trim(); return t.StartsWith("|") && t.EndsWith("|"); }
+
+        for (int k = index; k >= 0 && IsPipeRow(lines[k]); k--)
+        {
+            if (IsSeparatorLine(lines[k]))
+                return true;
+        }
+
+        return index + 1 < lines.Length && IsPipeRow(lines[index]) && IsSeparatorLine(lines[index + 1]);
     }
 
     /// <summary>
