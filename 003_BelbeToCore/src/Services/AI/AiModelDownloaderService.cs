@@ -188,6 +188,8 @@ public class AiModelDownloaderService : IDisposable
         using var response = await _httpClient.SendAsync(
             request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
         response.EnsureSuccessStatusCode();
+        if (resumeFrom > 0 && response.StatusCode != System.Net.HttpStatusCode.PartialContent)
+            resumeFrom = 0;
 
         var contentLength = response.Content.Headers.ContentLength ?? (item.File.SizeBytes - resumeFrom);
         var fileTotal     = resumeFrom + contentLength;
