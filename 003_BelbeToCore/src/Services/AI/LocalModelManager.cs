@@ -153,6 +153,11 @@ public class LocalModelManager : ILocalModelManager
     {
         // Sanitize model ID for filesystem (replace invalid file name characters with _)
         var safeName = string.Join("_", modelId.Split(Path.GetInvalidFileNameChars()));
+        // Names made only of dots and spaces (or empty) would resolve to the base folder or its parent
+        if (safeName.Trim('.', ' ').Length == 0)
+        {
+            safeName = "_" + safeName;
+        }
         return Path.Combine(_modelsBasePath, safeName);
     }
 }
