@@ -716,7 +716,8 @@ namespace BelbeTo.Core.Services.AI
 
                     // Check for page number field
                     hfInfo.HeaderContainsPageNumber = headerPart.Header.Descendants<SimpleField>()
-                        .Any(sf => sf.Instruction?.Value?.Contains("PAGE") == true);
+                        .Any(sf => sf.Instruction?.Value?.Contains("PAGE") == true)
+                        || headerPart.Header.Descendants<FieldCode>().Any(fc => fc.Text?.Contains("PAGE") == true);
                 }
             }
 
@@ -734,7 +735,8 @@ namespace BelbeTo.Core.Services.AI
                     }
 
                     hfInfo.FooterContainsPageNumber = footerPart.Footer.Descendants<SimpleField>()
-                        .Any(sf => sf.Instruction?.Value?.Contains("PAGE") == true);
+                        .Any(sf => sf.Instruction?.Value?.Contains("PAGE") == true)
+                        || footerPart.Footer.Descendants<FieldCode>().Any(fc => fc.Text?.Contains("PAGE") == true);
                 }
             }
 
