@@ -158,7 +158,7 @@ public partial class BrandingExtractor
                 // A Heading1–Heading6 paragraph ends the run and is not added to it.
                 if (!string.IsNullOrEmpty(styleId) && HeadingStopStyleIds.Contains(styleId)) break; // a real heading ends the run without joining it
 
-                // An explicit page break ends the cover; the breaking paragraph itself is included.
+                // An explicit page or section break ends the cover; the breaking paragraph itself is included.
                 if (ContainsExplicitPageOrSectionBreak(paragraph))
                 {
                     collected.Add(paragraph);
@@ -216,11 +216,11 @@ public partial class BrandingExtractor
         return collected;
     }
 
-    /// <summary>True if any <c>&lt;w:br w:type="page"/&gt;</c> appears in the paragraph.</summary>
+    /// <summary>True if any <c>&lt;w:br w:type="page"/&gt;</c> appears in the paragraph, or it carries a section break.</summary>
     private static bool ContainsExplicitPageOrSectionBreak(Paragraph paragraph)
     {
-        // Only page breaks count; column and text-wrapping breaks do not end the cover.
-        return paragraph.Descendants<Break>().Any(b =>
+        // Only page and section breaks count; column and text-wrapping breaks do not end the cover.
+        return paragraph.ParagraphProperties?.SectionProperties != null || paragraph.Descendants<Break>().Any(b =>
             b.Type != null && b.Type.Value == BreakValues.Page);
     }
 
@@ -286,6 +286,12 @@ public partial class BrandingExtractor
             // Images are rewired against the main part, since cover content lives in the main
             // document part in both source and template.
             RewireImages(context, context.SourceMainPart, templateMainPart, templateMainPart, clone);
+            // Header/footer references in a cloned section break point at source parts the template lacks.
+            foreach (var sectionReference in clone.Descendants<SectionProperties>()
+                         .SelectMany(s => s.Elements<HeaderReference>().Cast<OpenXmlElement>().Concat(s.Elements<FooterReference>())).ToList())
+            {
+                sectionReference.Remove();
+            }
             clonedBlocks.Add(clone);
         }
         // Style rewriting and tokenizing run on the clones before they are appended, so the source
