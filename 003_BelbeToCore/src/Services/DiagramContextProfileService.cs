@@ -361,7 +361,7 @@ public class DiagramContextProfileService
         }
 
         // The shared copy is deleted as well, without regard to reachability or mirror state; the
-        // cache entry is only removed when a local file existed.
+        // cache entry is removed whenever a file in either tier is deleted.
         var enterprisePath = GetEnterpriseProfilesPathIfConfigured();
         if (enterprisePath != null)
         {
@@ -371,6 +371,7 @@ public class DiagramContextProfileService
                 if (File.Exists(enterpriseProfilePath))
                 {
                     File.Delete(enterpriseProfilePath);
+                    _cache.Remove(profileName);
                     deleted = true;
                 }
             }
