@@ -265,7 +265,13 @@ namespace BelbeTo.Core.Services
                             {
                                 // Entries use bare file names, so logs from subfolders cannot
                                 // collide because only the top directory is read.
-                                za.CreateEntryFromFile(f.FullName, f.Name, CompressionLevel.SmallestSize);
+                                var entry = za.CreateEntry(f.Name, CompressionLevel.SmallestSize);
+                                entry.LastWriteTime = f.LastWriteTime;
+                                using (var src = new FileStream(f.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                                using (var dst = entry.Open())
+                                {
+                                    src.CopyTo(dst);
+                                }
                             }
                         }
                         attachments.Add(tmpZip);
