@@ -518,9 +518,12 @@ public static class PrivateNetworkAccess
         if (!int.TryParse(slash[1], out var prefix))
             return false;
 
-        // The limit follows the address as parsed, so an IPv4-mapped IPv6 network allows up to 128
-        // even though it is stored as IPv4.
-        var maxPrefix = parsed.AddressFamily == AddressFamily.InterNetwork ? 32 : 128;
+        // An IPv4-mapped IPv6 network is stored as IPv4, so its prefix drops the 96 mapped bits:
+        // "::ffff:10.0.0.0/104" becomes 10.0.0.0/8.
+        if (parsed.IsIPv4MappedToIPv6)
+            prefix -= 96;
+
+        var maxPrefix = NormalizeAddress(parsed).AddressFamily == AddressFamily.InterNetwork ? 32 : 128;
         if (prefix < 0 || prefix > maxPrefix)
             return false;
 
