@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Xml.Linq;
 using System.Linq;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace BelbeTo.Core.Services;
@@ -134,14 +135,14 @@ public static class SvgForeignObjectConverter
             }
             
             // Calculate center position for text placement (prefer explicit x/y; fallback to width/height center + transform)
-            var widthVal = double.TryParse(width, out var w) ? w : 100;
-            var heightVal = double.TryParse(height, out var h) ? h : 20;
+            var widthVal = double.TryParse(width, NumberStyles.Float, CultureInfo.InvariantCulture, out var w) ? w : 100;
+            var heightVal = double.TryParse(height, NumberStyles.Float, CultureInfo.InvariantCulture, out var h) ? h : 20;
             double centerX;
             double centerY;
             if (usedHtmlXY)
             {
-                var xNum = double.TryParse(xStr, out var cx) ? cx : 0;
-                var yNum = double.TryParse(yStr, out var cy) ? cy : 0;
+                var xNum = double.TryParse(xStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var cx) ? cx : 0;
+                var yNum = double.TryParse(yStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var cy) ? cy : 0;
                 centerX = xNum + widthVal / 2;
                 centerY = yNum + heightVal / 2;
             }
@@ -172,7 +173,7 @@ public static class SvgForeignObjectConverter
                 // A failed parse sets fontSizeValue to 0, not 12; EstimateMaxCharsPerLine resets
                 // that case, but lineHeight below would then be 0 and every line would stack on
                 // one baseline.
-                double.TryParse(fontSizeMatch.Groups[1].Value, out fontSizeValue);
+                double.TryParse(fontSizeMatch.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out fontSizeValue);
             }
             
             // Estimate max chars per line conservatively to avoid overflow when rasterizing
@@ -191,8 +192,8 @@ public static class SvgForeignObjectConverter
             
             // Create text element with tspans for each line
             var textElement = new XElement(ns + "text",
-                new XAttribute("x", centerX.ToString("F2")),
-                new XAttribute("y", centerY_adjusted.ToString("F2")),
+                new XAttribute("x", centerX.ToString("F2", CultureInfo.InvariantCulture)),
+                new XAttribute("y", centerY_adjusted.ToString("F2", CultureInfo.InvariantCulture)),
                 new XAttribute("text-anchor", anchor),
                 new XAttribute("dominant-baseline", "central"),
                 new XAttribute("fill", "#111111"),
@@ -205,8 +206,8 @@ public static class SvgForeignObjectConverter
             for (int i = 0; i < lines.Length; i++)
             {
                 var tspan = new XElement(ns + "tspan",
-                    new XAttribute("x", centerX.ToString("F2")),
-                    new XAttribute("dy", i == 0 ? "0" : lineHeight.ToString("F2")),
+                    new XAttribute("x", centerX.ToString("F2", CultureInfo.InvariantCulture)),
+                    new XAttribute("dy", i == 0 ? "0" : lineHeight.ToString("F2", CultureInfo.InvariantCulture)),
                     lines[i]
                 );
                 textElement.Add(tspan);
@@ -259,7 +260,9 @@ public static class SvgForeignObjectConverter
             }
             
             // Try divs
-            var divs = foreignObject.Descendants(htmlNs + "div").ToList();
+            var divs = foreignObject.Descendants(htmlNs + "div")
+                .Where(d => !d.Ancestors().TakeWhile(a => a != foreignObject).Any(a => a.Name == htmlNs + "div"))
+                .ToList();
             if (divs.Any())
             {
                 var allText = string.Join(" ", divs.Select(d => GetTextWithLineBreaks(d)));
@@ -291,7 +294,9 @@ public static class SvgForeignObjectConverter
                 }
             }
             
-            var allDivs = foreignObject.Descendants().Where(e => e.Name.LocalName == "div").ToList();
+            var allDivs = foreignObject.Descendants()
+                .Where(e => e.Name.LocalName == "div" && !e.Ancestors().TakeWhile(a => a != foreignObject).Any(a => a.Name.LocalName == "div"))
+                .ToList();
             if (allDivs.Any())
             {
                 var allText = string.Join(" ", allDivs.Select(d => GetTextWithLineBreaksAnyNs(d)));
@@ -419,16 +424,16 @@ public static class SvgForeignObjectConverter
             var m = Regex.Match(transform, @"translate\s*\(\s*([-\d\.]+)\s*(?:,\s*([-\d\.]+))?\s*\)", RegexOptions.IgnoreCase);
             if (m.Success)
             {
-                var tx = double.TryParse(m.Groups[1].Value, out var tx0) ? tx0 : 0.0;
-                var ty = double.TryParse(m.Groups[2].Value, out var ty0) ? ty0 : 0.0;
+                var tx = double.TryParse(m.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var tx0) ? tx0 : 0.0;
+                var ty = double.TryParse(m.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var ty0) ? ty0 : 0.0;
                 return (tx, ty);
             }
             // matrix(a,b,c,d,e,f) -> translation e,f
             m = Regex.Match(transform, @"matrix\s*\(\s*[-\d\.]+\s*,\s*[-\d\.]+\s*,\s*[-\d\.]+\s*,\s*[-\d\.]+\s*,\s*([-\d\.]+)\s*,\s*([-\d\.]+)\s*\)", RegexOptions.IgnoreCase);
             if (m.Success)
             {
-                var tx = double.TryParse(m.Groups[1].Value, out var tx0) ? tx0 : 0.0;
-                var ty = double.TryParse(m.Groups[2].Value, out var ty0) ? ty0 : 0.0;
+                var tx = double.TryParse(m.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var tx0) ? tx0 : 0.0;
+                var ty = double.TryParse(m.Groups[2].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var ty0) ? ty0 : 0.0;
                 return (tx, ty);
             }
         }
