@@ -12,15 +12,15 @@ namespace BelbeTo.Core.Services
     /// Adds a flat white page background, aligns ER entity and attribute row fills to light
     /// banding colors, and recolors text (element fills and &lt;style&gt; rules) so labels keep
     /// enough contrast against the surface behind them.
-    /// Threshold: dark surface if luminance &lt; 0.72.
+    /// Threshold: dark surface if luminance &lt; 0.179.
     /// </summary>
     public static class SvgContrastEnhancer
     {
         /// <summary>
-        /// Luminance is on the 0–1 scale of RelativeLuminance, so this threshold counts mid-tones
-        /// such as #BBBBBB (about 0.50) as dark as well.
+        /// Luminance is on the 0–1 scale of RelativeLuminance; about 0.179 is where white and black
+        /// text give equal contrast, so mid-tones such as #BBBBBB (about 0.50) count as light.
         /// </summary>
-        private const double DarkSurfaceLuminance = 0.72;
+        private const double DarkSurfaceLuminance = 0.179;
 
         private const string DarkText = "#111111";
         private const string LightText = "#FFFFFF";
@@ -364,11 +364,12 @@ namespace BelbeTo.Core.Services
             if (string.IsNullOrEmpty(css))
                 return css;
 
-            // The lazy match takes the first fill or color declaration in each matching rule;
-            // later declarations in the same block are left alone.
+            // The lazy match takes the first fill or color declaration in each matching rule (only
+            // color in attribute box rules, whose fill is the row background); later declarations
+            // in the same block are left alone.
             return Regex.Replace(
                 css,
-                @"(?i)((?:\.attribute-type|\.attribute-name|\.attribute-keys|\.attribute-comment|\.attributeBox\w*|\.entityLabel)[^{]*\{[^}]*?(?:fill|color)\s*:\s*)([^;}""']+)",
+                @"(?i)((?:(?:\.attribute-type|\.attribute-name|\.attribute-keys|\.attribute-comment|\.entityLabel)[^{]*\{[^}]*?(?:fill|color)|\.attributeBox\w*[^{]*\{[^}]*?(?<![\w-])color)\s*:\s*)([^;}""']+)",
                 m => m.Groups[1].Value + DarkText);
         }
 
@@ -1127,7 +1128,7 @@ namespace BelbeTo.Core.Services
 
             // Saturation and lightness must carry a % sign; hsl values written without it do not
             // match here and fall through to the named-colour lookup, which also fails.
-            Match hsl = Regex.Match(value, @"^hsla?\(\s*([0-9.]+)\s*,\s*([0-9.]+)%\s*,\s*([0-9.]+)%", RegexOptions.IgnoreCase);
+            Match hsl = Regex.Match(value, @"^hsla?\(\s*(-?[0-9.]+)\s*,\s*([0-9.]+)%\s*,\s*([0-9.]+)%", RegexOptions.IgnoreCase);
             if (hsl.Success
                 && double.TryParse(hsl.Groups[1].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double h)
                 && double.TryParse(hsl.Groups[2].Value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double s)
