@@ -1449,8 +1449,8 @@ namespace BelbeTo.Core.Conversion
                     // viewBox is "min-x min-y width height", so the third and fourth numbers give
                     // the size; a zero width is skipped to avoid dividing by zero.
                     if (parts.Length >= 4 && 
-                        double.TryParse(parts[2], out var vb_width) && 
-                        double.TryParse(parts[3], out var vb_height) &&
+                        double.TryParse(parts[2], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var vb_width) && 
+                        double.TryParse(parts[3], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var vb_height) &&
                         vb_width > 0)
                     {
                         aspectRatio = vb_height / vb_width;

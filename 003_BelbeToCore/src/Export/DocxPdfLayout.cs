@@ -733,11 +733,9 @@ internal sealed class DocxPdfLayout
 
         var widthMatch = Regex.Match(styleValue, @"width:\s*([0-9.]+)pt", RegexOptions.IgnoreCase);
         var heightMatch = Regex.Match(styleValue, @"height:\s*([0-9.]+)pt", RegexOptions.IgnoreCase);
-        // float.TryParse uses the current culture here, so a decimal point may fail to parse under
-        // cultures that use a decimal comma.
         if (widthMatch.Success && heightMatch.Success
-            && float.TryParse(widthMatch.Groups[1].Value, out var width)
-            && float.TryParse(heightMatch.Groups[1].Value, out var height))
+            && float.TryParse(widthMatch.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var width)
+            && float.TryParse(heightMatch.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var height))
         {
             return (width, height);
         }
