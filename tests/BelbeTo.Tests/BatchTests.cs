@@ -56,6 +56,25 @@ public class BatchTests : IDisposable
         Assert.Contains("LinkedSecretText", BodyXml(P("o/b.docx")));
     }
 
+    // One converter serves the whole batch, so a diagram drawn for the first file is drawn again for
+    // the next instead of being taken for cached and left out.
+    [Fact]
+    public async Task Batch_SameDiagramInTwoFiles_IsEmbeddedInBoth()
+    {
+        var names = new[] { "m1", "m2" };
+        foreach (var n in names) File.WriteAllText(P($"{n}.md"), "# M\n\n```mermaid\nflowchart LR\n    A[Alpha] --> B[Beta]\n```\n");
+
+        var code = await Run($"{{ \"defaults\": {{ {NoDiag} }}, \"conversions\": [" +
+            string.Join(",", names.Select(n => $"{{ \"input\": \"{P($"{n}.md")}\", \"output\": \"{P($"o/{n}.docx")}\" }}")) + "] }");
+
+        Assert.Equal(0, code);
+        Assert.All(names, n =>
+        {
+            using var zip = ZipFile.OpenRead(P($"o/{n}.docx"));
+            Assert.Contains(zip.Entries, e => e.FullName.EndsWith(".svg"));
+        });
+    }
+
     private static string BodyXml(string docx)
     {
         using var zip = ZipFile.OpenRead(docx);

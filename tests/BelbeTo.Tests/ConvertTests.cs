@@ -2,6 +2,9 @@ using System.IO.Compression;
 using System.Text.RegularExpressions;
 using BelbeTo.CLI.Commands;
 using BelbeTo.CLI.Models;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
+using DocumentFormat.OpenXml.Wordprocessing;
 using Xunit;
 
 namespace BelbeTo.Tests;
@@ -81,6 +84,44 @@ public sealed class ConvertTests : IDisposable
         Assert.Matches("w:styleId=\"Heading1\".*?Arial", Part(restyled, "word/styles.xml"));
         Assert.Contains("<w:num w:numId=\"2\">", Part(restyled, "word/numbering.xml"));
         Assert.Equal(Texts(Part(docx, "word/document.xml")), Texts(Part(restyled, "word/document.xml")));
+    }
+
+    // With pagination on, headings, lists and code keep with what follows, the paragraph properties
+    // stay in schema order, and only the first paragraph after a heading keeps with the next.
+    [Fact]
+    public async Task Convert_AutoPagination_WritesSchemaValidKeepProperties()
+    {
+        var input = Path.Combine(_dir, "p.md");
+        File.WriteAllText(input, "# A\n\nOne.\n\n## B\n\n- x\n- y\n\n# C\n\n```\na\nb\n```\n\n# D\n\nTwo.\n\nThree.\n");
+        var options = Options(input, _dir);
+        options.AutoPagination = true;
+
+        Assert.Equal(0, await ConvertCommand.ExecuteAsync(options));
+
+        using var doc = WordprocessingDocument.Open(Path.Combine(_dir, "p.docx"), false);
+        Assert.Empty(new OpenXmlValidator().Validate(doc).Where(e => e.Part == doc.MainDocumentPart).Select(e => e.Description));
+        var paragraphs = doc.MainDocumentPart!.Document.Body!.Elements<Paragraph>().ToList();
+        Assert.NotNull(paragraphs.Single(p => p.InnerText == "Two.").ParagraphProperties!.KeepNext);
+        Assert.Null(paragraphs.Single(p => p.InnerText == "Three.").ParagraphProperties!.KeepNext);
+    }
+
+    // With linked files merged, a relative image in a folder whose path holds a space is still
+    // found and embedded.
+    [Fact]
+    public async Task Convert_EmbedsImageFromFolderWithSpace()
+    {
+        var folder = Path.Combine(_dir, "my notes");
+        Directory.CreateDirectory(folder);
+        File.WriteAllBytes(Path.Combine(folder, "a.png"), Convert.FromBase64String(PngBase64));
+        var input = Path.Combine(folder, "n.md");
+        File.WriteAllText(input, "# N\n\n![Pic](a.png)\n");
+
+        var options = Options(input, _dir);
+        options.FollowLinks = true;
+
+        Assert.Equal(0, await ConvertCommand.ExecuteAsync(options));
+
+        Assert.Single(Regex.Matches(Part(Path.Combine(folder, "n.docx"), "word/document.xml"), "<a:blip "));
     }
 
     [Fact]

@@ -40,6 +40,9 @@ public class ParsingRulesTests
         Assert.Equal(new[] { "a", "b" }, blocks[1].TableData!.Headers);
         Assert.Equal(new[] { "1", "2" }, Assert.Single(blocks[1].TableData!.Rows));
         Assert.Equal("After", blocks[2].Content);
+
+        var single = Assert.Single(new MarkdownParser().Parse("| a |\n|---|\n| 1 |\n| 2 |").Blocks);
+        Assert.Equal(new[] { "1", "2" }, single.TableData!.Rows.Select(r => Assert.Single(r)));
     }
 
     [Theory]
