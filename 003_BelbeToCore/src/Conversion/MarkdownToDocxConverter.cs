@@ -189,27 +189,27 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
             result.EmojisRemoved = emojisRemoved;
             
             // Load format profile early (needed for diagram style resolver and AI diagram detection)
-            DiagramStyleResolver? preEarlyResolver = null;
-            DocumentFormatProfile? preEarlyProfile = null;
+            DiagramStyleResolver? diagramStyleResolver = null;
+            DocumentFormatProfile? formatProfile = null;
             if (!string.IsNullOrEmpty(options.FormatProfileName))
             {
                 try
                 {
                     Console.WriteLine($"[Converter] Loading format profile: {options.FormatProfileName}");
                     var formatProfileService = new FormatProfileService();
-                    preEarlyProfile = formatProfileService.LoadProfile(options.FormatProfileName);
-                    Console.WriteLine($"[Converter] Profile loaded: {preEarlyProfile.Name}");
-                    if (preEarlyProfile.PreferredDiagramTypes != null && preEarlyProfile.PreferredDiagramTypes.Count > 0)
+                    formatProfile = formatProfileService.LoadProfile(options.FormatProfileName);
+                    Console.WriteLine($"[Converter] Profile loaded: {formatProfile.Name}");
+                    if (formatProfile.PreferredDiagramTypes != null && formatProfile.PreferredDiagramTypes.Count > 0)
                     {
-                        Console.WriteLine($"[Converter] Profile has preferred diagram types: {string.Join(", ", preEarlyProfile.PreferredDiagramTypes)}");
+                        Console.WriteLine($"[Converter] Profile has preferred diagram types: {string.Join(", ", formatProfile.PreferredDiagramTypes)}");
                     }
-                    preEarlyResolver = new DiagramStyleResolver(preEarlyProfile);
+                    diagramStyleResolver = new DiagramStyleResolver(formatProfile);
                 }
                 catch (Exception ex)
                 {
                     Console.WriteLine($"[Converter] Failed to load format profile: {ex.Message}");
-                    preEarlyResolver = null;
-                    preEarlyProfile = null;
+                    diagramStyleResolver = null;
+                    formatProfile = null;
                 }
             }
             else
@@ -223,7 +223,7 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
             DiagramContextProfile? diagramContextProfile = null;
             string diagramProfileNameToLoad = !string.IsNullOrWhiteSpace(options.DiagramContextProfileName)
                 ? options.DiagramContextProfileName.Trim()
-                : preEarlyProfile?.AiDiagramContextProfileName;
+                : formatProfile?.AiDiagramContextProfileName;
             if (string.IsNullOrWhiteSpace(diagramProfileNameToLoad))
             {
                 diagramProfileNameToLoad = "General";
@@ -240,12 +240,12 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                     Console.WriteLine($"[Converter] Enabled AI diagram types: {string.Join(", ", enabledTypes)}");
                     // An empty enabled-type list leaves the profile's own preferred types in
                     // place.
-                    if (enabledTypes.Count > 0 && preEarlyProfile != null)
+                    if (enabledTypes.Count > 0 && formatProfile != null)
                     {
                         // Replace the (less restrictive) document format profile's
                         // preferred types with the explicit diagram context profile's
                         // enabled types so the renderer honours the diagram policy.
-                        preEarlyProfile.PreferredDiagramTypes = enabledTypes;
+                        formatProfile.PreferredDiagramTypes = enabledTypes;
                     }
                 }
                 catch (Exception ex)
@@ -283,8 +283,8 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                     // Use detector with format profile and/or diagram context profile if available
                     // Both can be set: format profile ensures preferred diagram types are used,
                     // diagram context profile ensures specific diagram style/behavior
-                    var detectorToUse = (preEarlyProfile != null || diagramContextProfile != null)
-                        ? new DiagramDetector(aiGenerator: _aiGenerator, formatProfile: preEarlyProfile, diagramContextProfile: diagramContextProfile)
+                    var detectorToUse = (formatProfile != null || diagramContextProfile != null)
+                        ? new DiagramDetector(aiGenerator: _aiGenerator, formatProfile: formatProfile, diagramContextProfile: diagramContextProfile)
                         : _diagramDetector;
                     var detectedDiagrams = await detectorToUse.DetectAndGenerateDiagramsAsync(
                         markdownContent,
@@ -315,11 +315,11 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                         // and rendered through the standard path below.
                         //
                         // Resolve style per AI diagram so callouts also honor format profile branding
-                        if (preEarlyResolver != null)
+                        if (diagramStyleResolver != null)
                         {
                             foreach (var d in detectedDiagrams)
                             {
-                                var style = preEarlyResolver.ResolveStyle(d.Category);
+                                var style = diagramStyleResolver.ResolveStyle(d.Category);
                                 // Use hash from final inserted mermaid code to ensure consistency
                                 var hash = ComputeHash(d.MermaidCode);
                                 _diagramStyleCache[hash] = style;
@@ -404,14 +404,12 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                 catch { }
             }
 
-            var largestMermaidBlocks = shouldRenderMermaidSvg
-                ? new HashSet<string>(StringComparer.Ordinal)
-                : new HashSet<string>(StringComparer.Ordinal);
+            var mermaidSvgAllowHashes = new HashSet<string>(StringComparer.Ordinal);
             if (shouldRenderMermaidSvg)
             {
                 foreach (var b in mermaidBlocks)
                 {
-                    largestMermaidBlocks.Add(ComputeHash(b.Content));
+                    mermaidSvgAllowHashes.Add(ComputeHash(b.Content));
                 }
             }
 
@@ -482,9 +480,9 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                         // Use format profile if available, otherwise use pretty default
                         // with the diagram type detected from content (gantt/timeline/flowchart)
                         // so the neutral container does not overwrite the configured chart theme.
-                        if (preEarlyResolver != null)
+                        if (diagramStyleResolver != null)
                         {
-                            style = preEarlyResolver.ResolveStyleForMermaidCode(block.Content);
+                            style = diagramStyleResolver.ResolveStyleForMermaidCode(block.Content);
                         }
                         else
                         {
@@ -584,7 +582,7 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                             var reducedHash = ComputeHash(longReduced.ReducedContent);
                             var reducedFile = Path.Combine(imagesDirectory, $"diagram_{reducedHash}.svg");
                             _longLabelMappings[reducedHash] = longReduced.Mappings;
-                            largestMermaidBlocks.Add(reducedHash);
+                            mermaidSvgAllowHashes.Add(reducedHash);
                             if (style != null)
                                 _diagramStyleCache[reducedHash] = style;
                             // The block text itself is replaced, so the document body receives the
@@ -655,8 +653,8 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
 
                         // Heal by re-rendering with more spacing, rasterizing to PNG for screen fidelity
                         retries++;
-                        var hasStyle = _diagramStyleCache.TryGetValue(hash, out var _style);
-                        var spacingStyle = hasStyle ? _style?.WithAdjustedSpacingAndFont(retries) : DiagramStyleDefinition.CreateNeutralFlow().WithAdjustedSpacingAndFont(retries);
+                        var hasStyle = _diagramStyleCache.TryGetValue(hash, out var cachedStyle);
+                        var spacingStyle = hasStyle ? cachedStyle?.WithAdjustedSpacingAndFont(retries) : DiagramStyleDefinition.CreateNeutralFlow().WithAdjustedSpacingAndFont(retries);
                         var svgPath = Path.Combine(imagesDirectory, $"diagram_{hash}.svg");
                         var rendered = await _mermaidRenderer.RenderAsync(block.Content, svgPath, spacingStyle, options.DiagramScale, cancellationToken);
                         // The SVG is overwritten, and then the PNG is regenerated from it at
@@ -679,13 +677,13 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
             
             // Create Word document
             result.DiagramsRendered = 0;
-            using (var docxExporter = DocxExporter.Create(outputPath, preEarlyProfile, options.AutoPagination))
+            using (var docxExporter = DocxExporter.Create(outputPath, formatProfile, options.AutoPagination))
             {
                 // Determine whether we already have document metadata from a format profile (branding)
                 var shouldInsertDefaultHeaderFooter = options.IncludeDefaultHeaderFooter;
                 // Branding templates that carry their own headers and footers suppress the default
                 // ones, even when IncludeDefaultHeaderFooter is set.
-                if (preEarlyProfile?.Branding?.HasHeadersFooters == true)
+                if (formatProfile?.Branding?.HasHeadersFooters == true)
                 {
                     shouldInsertDefaultHeaderFooter = false; // avoid replacing branding template headers
                 }
@@ -697,7 +695,7 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                 }
 
                 // Process blocks sequentially (cache lookup is fast after first parse)
-                await ProcessMarkdownBlocksAsync(document, docxExporter, options, inputDirectory, imagesDirectory, result, cancellationToken, largestMermaidBlocks);
+                await ProcessMarkdownBlocksAsync(document, docxExporter, options, inputDirectory, imagesDirectory, result, cancellationToken, mermaidSvgAllowHashes);
 
                 // Insert headers/footers only when no branding template handles them
                 if (shouldInsertDefaultHeaderFooter)
@@ -716,7 +714,7 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
             // substitutes {{CustomerName}}, {{ProjectName}} and {{CompanyName}}
             // placeholders using the title in DocumentMetadata.
             // Only apply branding if profile exists, has branding, and branding sub-options are enabled
-            if (preEarlyProfile?.Branding != null && (options.ApplyCoverPage || options.ApplyHeadersFooters))
+            if (formatProfile?.Branding != null && (options.ApplyCoverPage || options.ApplyHeadersFooters))
             {
                 if (!string.IsNullOrEmpty(options.FormatProfileName))
                 {
@@ -729,7 +727,7 @@ public class MarkdownToDocxConverter : IMarkdownConverter, IDisposable
                             var brandingApplicator = new Services.Branding.BrandingApplicator();
                             brandingApplicator.Apply(
                                 outputPath,
-                                preEarlyProfile.Branding,
+                                formatProfile.Branding,
                                 templateBytes,
                                 options.DocumentMetadata,
                                 options.ApplyCoverPage,
