@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using BelbeTo.CLI.Models;
 using BelbeTo.CLI.Services;
 using BelbeTo.Core.Conversion;
-using BelbeTo.Core.Diagrams;
 using BelbeTo.Core.Models;
 using BelbeTo.Core.Services;
 using BelbeTo.Core.Services.AI;
@@ -65,7 +64,7 @@ public static class BatchCommand
             reporter.WriteInfo($"Processing {config.Conversions.Count} file(s)...\n");
 
             // Create converter
-            var converter = new MarkdownToDocxConverter((IMermaidRenderer?)null);
+            var converter = new MarkdownToDocxConverter();
 
             // Initialize performance monitor
             var perfLogPath = Path.Combine(

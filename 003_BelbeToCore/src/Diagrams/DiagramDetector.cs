@@ -589,7 +589,7 @@ public class DiagramDetector
                     i++;
                 }
 
-                var content_ = asciiLines.ToString();
+                var asciiContent = asciiLines.ToString();
 
                 // Detect if this is ASCII art (many box chars, or pipe separators together with arrows)
                 bool isAsciiArt = (hasBoxChars > 10) || (hasPipes > 5 && hasArrows > 2);
@@ -599,11 +599,11 @@ public class DiagramDetector
                     LoggerFactory.Instance.Info($"[DiagramDetector] Found ASCII art diagram under '{currentHeading}': {hasBoxChars} box chars, {lineCount} lines");
 
                     // Determine diagram type from context
-                    var diagramType = DetermineDiagramType(string.Empty, currentHeading, content_);
+                    var diagramType = DetermineDiagramType(string.Empty, currentHeading, asciiContent);
 
                     diagrams.Add(new DiagramCandidateSection
                     {
-                        Text = $"Title: {currentHeading}\n\nASCII Diagram:\n{content_}\n\nContext: This appears to be an architecture or component diagram showing system structure and flow.",
+                        Text = $"Title: {currentHeading}\n\nASCII Diagram:\n{asciiContent}\n\nContext: This appears to be an architecture or component diagram showing system structure and flow.",
                         Title = currentHeading,
                         SuggestedType = diagramType,
                         InsertionHint = currentHeading.ToLower(),

@@ -107,8 +107,7 @@ namespace BelbeTo.Core.Diagrams
 
             // This runs after the quoted pass, whose output may be matched again here; short
             // results stay below the limits and are left unchanged.
-            var nodeWithUnquotedRegex = NodeWithUnquotedLabel;
-            updatedCode = nodeWithUnquotedRegex.Replace(updatedCode, match =>
+            updatedCode = NodeWithUnquotedLabel.Replace(updatedCode, match =>
             {
                 string id = match.Groups[1].Value;
                 string open = match.Groups[2].Value;
