@@ -25,7 +25,7 @@ public class HelpService
         // Precedence: UserGuide.<language>.md for the current UI culture (UserGuide.md for English)
         // in each candidate location.
         // Fallback: English UserGuide.md from installed or repo locations.
-        var executablePath = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? string.Empty;
+        var assemblyDirectory = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location) ?? string.Empty;
 
         CultureInfo cultureInfo = CultureInfo.CurrentUICulture;
         // Only the two-letter language is used, so "de-AT" and "de-DE" both look for
@@ -34,7 +34,7 @@ public class HelpService
             ? "UserGuide.md"
             : $"UserGuide.{cultureInfo.TwoLetterISOLanguageName}.md";
 
-        foreach (var candidate in EnumerateHelpCandidates(executablePath, specificCultureFile))
+        foreach (var candidate in EnumerateHelpCandidates(assemblyDirectory, specificCultureFile))
         {
             if (File.Exists(candidate))
             {
@@ -45,7 +45,7 @@ public class HelpService
         // Second pass with the English file name, reached only when no localized file exists in
         // any candidate folder, so a localized file in a later folder still beats English in an
         // earlier one.
-        foreach (var candidate in EnumerateHelpCandidates(executablePath, "UserGuide.md"))
+        foreach (var candidate in EnumerateHelpCandidates(assemblyDirectory, "UserGuide.md"))
         {
             if (File.Exists(candidate))
             {
@@ -61,14 +61,14 @@ public class HelpService
     /// bin/&lt;config&gt;/&lt;tfm&gt;), then both per-user app data folders. Each location tries
     /// "docs" before "Help".
     /// </summary>
-    private static IEnumerable<string> EnumerateHelpCandidates(string assemblyLocation, string fileName)
+    private static IEnumerable<string> EnumerateHelpCandidates(string assemblyDirectory, string fileName)
     {
-        yield return Path.Combine(assemblyLocation, "docs", fileName);
-        yield return Path.Combine(assemblyLocation, "Help", fileName);
+        yield return Path.Combine(assemblyDirectory, "docs", fileName);
+        yield return Path.Combine(assemblyDirectory, "Help", fileName);
         // Four ".." segments climb from something like Project/bin/Debug/net10.0 back to the
         // folder above the project.
-        yield return Path.Combine(assemblyLocation, "..", "..", "..", "..", "docs", fileName);
-        yield return Path.Combine(assemblyLocation, "..", "..", "..", "..", "Help", fileName);
+        yield return Path.Combine(assemblyDirectory, "..", "..", "..", "..", "docs", fileName);
+        yield return Path.Combine(assemblyDirectory, "..", "..", "..", "..", "Help", fileName);
         yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelbeTo", "docs", fileName);
         yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelbeTo", "Help", fileName);
         yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelbeToMD", "docs", fileName);

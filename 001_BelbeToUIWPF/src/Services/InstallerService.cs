@@ -190,9 +190,9 @@ public sealed class LocalApiHostSettingsSync : IDisposable
 
 		// Last-write times are compared in UTC, so clock zone changes do not affect the result.
 		// The result is false when either file is missing.
-		var uiTicks = File.GetLastWriteTimeUtc(SettingsPath);
-		var midTicks = File.GetLastWriteTimeUtc(otherFilePath);
-		return uiTicks > midTicks;
+		var hostFileWriteTimeUtc = File.GetLastWriteTimeUtc(SettingsPath);
+		var otherFileWriteTimeUtc = File.GetLastWriteTimeUtc(otherFilePath);
+		return hostFileWriteTimeUtc > otherFileWriteTimeUtc;
 	}
 
 	// --- External-change observation ------------------------------------------------

@@ -352,9 +352,9 @@ public sealed class LocalApiProcessHost : IDisposable
         List<int> pids = GetRunningApiProcessIds();
         // Success means no process with the API name remains, not only that the owned child
         // stopped.
-        bool droppedListener = pids.Count == 0;
+        bool noApiProcessLeft = pids.Count == 0;
 
-        if (!droppedListener)
+        if (!noApiProcessLeft)
         {
             LastError = "BelbeTo.Api is still running (PID: " + string.Join(", ", pids) + "). "
                 + (stopErrors.Count > 0
@@ -367,7 +367,7 @@ public sealed class LocalApiProcessHost : IDisposable
         }
 
         RaiseRunningStateChanged();
-        return droppedListener;
+        return noApiProcessLeft;
     }
 
     /// <summary>
