@@ -26,12 +26,11 @@ public class EmailSender
         {
             var pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
             var pf86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86);
-            var anyOffice =
+            return
                 Directory.Exists(Path.Combine(pf, "Microsoft Office")) ||
                 Directory.Exists(Path.Combine(pf86, "Microsoft Office")) ||
                 Directory.Exists(Path.Combine(pf, "Microsoft", "Office")) ||
                 Directory.Exists(Path.Combine(pf86, "Microsoft", "Office"));
-            return anyOffice;
         }
         catch { return false; }
     }

@@ -62,10 +62,9 @@ namespace BelbeTo.UI.WPF.Services
                     }
                 }
 
-                var settingsPath = localPath;
-                if (File.Exists(settingsPath))
+                if (File.Exists(localPath))
                 {
-                    var json = File.ReadAllText(settingsPath);
+                    var json = File.ReadAllText(localPath);
                     // Properties missing from the JSON keep the initializer defaults above.
                     var settings = JsonConvert.DeserializeObject<SupportSettings>(json);
                     if (settings != null) return settings;

@@ -33,7 +33,7 @@ namespace BelbeTo.UI.WPF.ViewModels
         private readonly LocalApiProcessHost _host = LocalApiProcessHost.Shared;
         private string _hostName = "localhost";
         private string _bindAddress = string.Empty;
-        private string _portText = "8787";
+        private string _portText = DefaultListenPort.ToString();
         private string _bindMode = "Loopback";
         private string _clientAllowlistText = string.Empty;
         private string _defaultStyleName = "Standard";
@@ -505,9 +505,8 @@ namespace BelbeTo.UI.WPF.ViewModels
                 var port = int.TryParse(PortText, out var parsedPort) && parsedPort > 0
                     ? parsedPort
                     : DefaultListenPort;
-                var host = HostName;
                 var running = await _host.RefreshRunningStateAsync(
-                    host,
+                    HostName,
                     port,
                     useHttps: false,
                     true).ConfigureAwait(false);
@@ -1083,10 +1082,10 @@ namespace BelbeTo.UI.WPF.ViewModels
             var paths = WriteIntegrationConfigs(HostName, port, useHttps: false);
             // The HTTP config is preferred. If that file is absent, the stdio config is copied
             // instead.
-            var httpJson = System.IO.File.Exists(paths.UserMcpHttpConfigPath)
+            var mcpConfigJson = System.IO.File.Exists(paths.UserMcpHttpConfigPath)
                 ? System.IO.File.ReadAllText(paths.UserMcpHttpConfigPath)
                 : System.IO.File.ReadAllText(paths.UserMcpConfigPath);
-            CopyText(httpJson);
+            CopyText(mcpConfigJson);
 
             MessageBox.Show(
                 $"HTTP MCP config copied to clipboard.\n\n" +

@@ -1138,14 +1138,12 @@ namespace BelbeTo.UI.WPF.ViewModels
                         // GPU shows its vendor and provider.
                         if (gpuInfo.HasGpuAcceleration)
                         {
-                            var gpuType = gpuInfo.RecommendedProvider.ToUpperInvariant();
+                            var providerName = gpuInfo.RecommendedProvider.ToUpperInvariant();
                             var vendorName = gpuInfo.GpuVendor;
 
                             // Select appropriate icon based on GPU type
-                            if (gpuInfo.IsNvidiaGpu)
-                                GpuBadgeIcon = "VideoBox"; // NVIDIA
-                            else if (gpuInfo.IsAmdGpu)
-                                GpuBadgeIcon = "VideoBox"; // AMD
+                            if (gpuInfo.IsNvidiaGpu || gpuInfo.IsAmdGpu)
+                                GpuBadgeIcon = "VideoBox"; // NVIDIA / AMD
                             else if (gpuInfo.IsIntelGpu)
                                 GpuBadgeIcon = "Memory";   // Intel
                             else
@@ -1155,11 +1153,11 @@ namespace BelbeTo.UI.WPF.ViewModels
                             // Example: "AI: CUDA", "AI: DirectML", "AI: CPU"
                             if (gpuInfo.AllGpus.Count > 1)
                             {
-                                GpuBadgeText = $"AI: {gpuType} ({gpuInfo.AllGpus.Count} GPUs)";
+                                GpuBadgeText = $"AI: {providerName} ({gpuInfo.AllGpus.Count} GPUs)";
                             }
                             else
                             {
-                                GpuBadgeText = $"AI: {vendorName} {gpuType}";
+                                GpuBadgeText = $"AI: {vendorName} {providerName}";
                             }
 
                             _loggingService.Info($"GPU Acceleration: {GpuBadgeText}");
@@ -1818,18 +1816,17 @@ namespace BelbeTo.UI.WPF.ViewModels
                 // Always validate after refresh so stale saved names never leak into runtime behavior.
                 if (AvailableFormats.Count > 0)
                 {
-                    var savedValue = savedFormat;
                     // A saved name that no longer exists falls back to "Standard" when present, or
                     // else to the first profile. Writing the field directly avoids the setter's
                     // logging and saving.
-                    if (!AvailableFormats.Contains(savedValue))
+                    if (!AvailableFormats.Contains(savedFormat))
                     {
                         // Fallback to first available format if saved one doesn't exist
                         _selectedFormatProfile = AvailableFormats.Contains("Standard")
                             ? "Standard"
                             : AvailableFormats[0];
                         OnPropertyChanged(nameof(SelectedFormatProfile));
-                        _loggingService.Info($"Saved format profile '{savedValue}' not found. Using '{_selectedFormatProfile}' instead.");
+                        _loggingService.Info($"Saved format profile '{savedFormat}' not found. Using '{_selectedFormatProfile}' instead.");
                     }
                     else
                     {
@@ -1874,15 +1871,14 @@ namespace BelbeTo.UI.WPF.ViewModels
                 // Restore saved context selection if it exists in available contexts
                 if (AvailableDocumentContexts.Count > 0)
                 {
-                    var savedValue = savedContext;
                     // An unknown saved context falls back to "General", set directly on the field
                     // so it is not logged or saved as a user change.
-                    if (!AvailableDocumentContexts.Contains(savedValue))
+                    if (!AvailableDocumentContexts.Contains(savedContext))
                     {
                         // Fallback to General if saved value not found
                         _selectedDocumentContext = "General";
                         OnPropertyChanged(nameof(SelectedDocumentContext));
-                        _loggingService.Info($"Saved document context '{savedValue}' not found. Using 'General' instead.");
+                        _loggingService.Info($"Saved document context '{savedContext}' not found. Using 'General' instead.");
                     }
                     else
                     {
@@ -1967,7 +1963,7 @@ namespace BelbeTo.UI.WPF.ViewModels
         {
             try
             {
-                // Load existing so local LLM fields (EnableLocalLlm, LocalLlmBackend, etc.) survive OpenPath-only saves.
+                // Load existing settings so the fields this view model does not set survive the save.
                 var settings = _settingsService.LoadSettings();
                 settings.LastOutputDirectory = OutputDirectory;
                 settings.RenderMermaidDiagrams = RenderMermaidDiagrams;
@@ -2249,7 +2245,7 @@ namespace BelbeTo.UI.WPF.ViewModels
 
                 // The selection is captured before the dialog so a rename is followed only when
                 // the renamed profile was the one in use.
-                var profileBeforeEditorOpened = SelectedFormatProfile;
+                var profileBeforeTrainingOpened = SelectedFormatProfile;
 
                 window.ShowDialog();
 
@@ -2262,7 +2258,7 @@ namespace BelbeTo.UI.WPF.ViewModels
                     SelectedFormatProfile = viewModel.SavedProfileName;
                 }
                 else if (viewModel.RenamedToName != null &&
-                         string.Equals(viewModel.RenamedFromName, profileBeforeEditorOpened, StringComparison.OrdinalIgnoreCase))
+                         string.Equals(viewModel.RenamedFromName, profileBeforeTrainingOpened, StringComparison.OrdinalIgnoreCase))
                 {
                     SelectedFormatProfile = viewModel.RenamedToName;
                 }
