@@ -412,22 +412,13 @@ class Program
                 var cfg = Services.SettingsReader.Load();
                 options.StripEmojis = cfg.StripEmojis;
             }
-            // Interpret mermaid flags; negative wins, then positive, otherwise default-true
+            // Interpret mermaid flags; negative wins, otherwise default-true
             var disableMermaid = context.ParseResult.GetValueForOption(noRenderMermaidOption);
-            var enableMermaidFlag = context.ParseResult.GetValueForOption(renderMermaidOption);
             // The negative flag takes precedence, so passing both "--render-mermaid" and
             // "--no-render-mermaid" disables rendering. With neither flag, rendering stays on.
             if (disableMermaid)
             {
                 options.RenderMermaid = false;
-            }
-            else if (enableMermaidFlag)
-            {
-                options.RenderMermaid = true;
-            }
-            else
-            {
-                options.RenderMermaid = true; // final default
             }
 
             context.ExitCode = await ConvertCommand.ExecuteAsync(options);

@@ -251,7 +251,7 @@ public static class BatchCommand
     {
         // Precedence for each option is task, then defaults, then a fixed fallback; render Mermaid
         // is the only one falling back to true.
-        var options = new ConversionOptions
+        return new ConversionOptions
         {
             FormatProfileName = task.Format ?? defaults?.Format ?? "Standard",
             DiagramContextProfileName = task.DiagramContext ?? defaults?.DiagramContext ?? "General",
@@ -266,7 +266,5 @@ public static class BatchCommand
             MaxMermaidRendersPerDocument = maxMermaidRendersPerDocument,
             ProgressReporter = reporter  // Add ConsoleProgressReporter directly
         };
-
-        return options;
     }
 }

@@ -136,12 +136,12 @@ public static class ConvertCommand
                     if (anomalies.ErrorLikeLines >= options.DiagnosticsThreshold)
                     {
                         reporter.WriteWarning($"Detected {anomalies.ErrorLikeLines} error-like log line(s). Preparing diagnostics case...");
-                        var spoken = await diagSvc.AnalyzeRecentAsync(includeLogsZip: true, outputDirectory: options.DiagnosticsOut);
-                        reporter.WriteInfo($"Diagnostics case: {spoken.CaseDirectoryPath}");
-                        reporter.WriteInfo($"Email text: {spoken.EmailTextPath}");
-                        if (!string.IsNullOrEmpty(spoken.LogsZipPath))
+                        var diag = await diagSvc.AnalyzeRecentAsync(includeLogsZip: true, outputDirectory: options.DiagnosticsOut);
+                        reporter.WriteInfo($"Diagnostics case: {diag.CaseDirectoryPath}");
+                        reporter.WriteInfo($"Email text: {diag.EmailTextPath}");
+                        if (!string.IsNullOrEmpty(diag.LogsZipPath))
                         {
-                            reporter.WriteInfo($"Logs: {spoken.LogsZipPath}");
+                            reporter.WriteInfo($"Logs: {diag.LogsZipPath}");
                         }
                     }
                 }

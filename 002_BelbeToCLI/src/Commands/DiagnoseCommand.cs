@@ -17,30 +17,30 @@ public static class DiagnoseCommand
             // itself is not used afterwards.
             await BelbeTo.CLI.Services.LicenseExecutionGate.ResolveAsync(Console.WriteLine, Console.WriteLine);
             var svc = new ErrorDiagnosticsService();
-            var spoken = await svc.AnalyzeRecentAsync(includeLogsZip: includeLogs, outputDirectory: outputDir);
+            var diag = await svc.AnalyzeRecentAsync(includeLogsZip: includeLogs, outputDirectory: outputDir);
 
             Console.WriteLine("AI Diagnostics Summary:");
-            Console.WriteLine($"Subject: {spoken.Summary.Subject}");
+            Console.WriteLine($"Subject: {diag.Summary.Subject}");
             Console.WriteLine();
-            Console.WriteLine(spoken.Summary.CustomerMessage);
+            Console.WriteLine(diag.Summary.CustomerMessage);
             Console.WriteLine();
-            Console.WriteLine($"Case:   {spoken.CaseDirectoryPath}");
-            Console.WriteLine($"Report: {spoken.ReportMarkdownPath}");
-            Console.WriteLine($"Email:  {spoken.EmailTextPath}");
-            if (!string.IsNullOrEmpty(spoken.LogsZipPath))
-                Console.WriteLine($"Logs:   {spoken.LogsZipPath}");
+            Console.WriteLine($"Case:   {diag.CaseDirectoryPath}");
+            Console.WriteLine($"Report: {diag.ReportMarkdownPath}");
+            Console.WriteLine($"Email:  {diag.EmailTextPath}");
+            if (!string.IsNullOrEmpty(diag.LogsZipPath))
+                Console.WriteLine($"Logs:   {diag.LogsZipPath}");
 
             if (open)
             {
-                TryOpen(spoken.ReportMarkdownPath);
+                TryOpen(diag.ReportMarkdownPath);
             }
 
             if (mailto)
             {
                 // Subject and body are escaped as data so that spaces, ampersands and line breaks
                 // survive inside the mailto URL.
-                var subject = System.Uri.EscapeDataString(spoken.Summary.Subject);
-                var body = System.Uri.EscapeDataString(spoken.Summary.CustomerMessage + "\n\n(Attach logs.zip from the case folder)");
+                var subject = System.Uri.EscapeDataString(diag.Summary.Subject);
+                var body = System.Uri.EscapeDataString(diag.Summary.CustomerMessage + "\n\n(Attach logs.zip from the case folder)");
                 var url = $"mailto:support@docwriter.example?subject={subject}&body={body}";
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
             }
