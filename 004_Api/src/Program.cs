@@ -357,7 +357,7 @@ public class Program
                 out var inputPaths,
                 out var batchId,
                 out var batchError,
-                out var auditNotice))
+                out var freeTierWarning))
             {
                 return FromBatchResponse(batchError ?? new FormatBatchResponse
                 {
@@ -392,9 +392,9 @@ public class Program
                 $"Batch {batchId}: matched {inputPaths.Count} file(s) under {resolvedDirectory} pattern={pattern} recursive={recursive}. " +
                 $"InFlightCap={inFlightCap}. Queue: DOCX+plainMD on CPU lane; Mermaid MD serial."
             };
-            if (!string.IsNullOrWhiteSpace(auditNotice))
+            if (!string.IsNullOrWhiteSpace(freeTierWarning))
             {
-                batchWarnings.Add(auditNotice!);
+                batchWarnings.Add(freeTierWarning!);
             }
 
             using var inFlight = new SemaphoreSlim(inFlightCap, inFlightCap);
@@ -435,7 +435,7 @@ public class Program
             }
 
             batchStopwatch.Stop();
-            var batchResponse = DocumentWorkService.BuildBatchResponse(
+            return FromBatchResponse(DocumentWorkService.BuildBatchResponse(
                 request,
                 batchId,
                 resolvedDirectory,
@@ -443,8 +443,7 @@ public class Program
                 recursive,
                 results,
                 batchStopwatch.ElapsedMilliseconds,
-                batchWarnings);
-            return FromBatchResponse(batchResponse);
+                batchWarnings));
         });
 
         app.MapPost("/v1/styles/train", async (TrainStyleRequest request, DocumentWorkService work, ApiLicenseService license, FormatJobScheduler scheduler, CancellationToken cancellationToken) =>

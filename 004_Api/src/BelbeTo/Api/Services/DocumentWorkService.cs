@@ -43,7 +43,7 @@ public sealed class DocumentWorkService
             styles.Add(new StyleSummaryDto
             {
                 Name = profile.Name,
-                DisplayName = string.IsNullOrWhiteSpace(profile.Name) ? profile.Name : profile.Name,
+                DisplayName = profile.Name,
                 Category = profile.Category,
                 Description = profile.Description,
                 IsBuiltIn = false
@@ -619,7 +619,6 @@ public sealed class DocumentWorkService
         // request, and no partial training is done.
         var inputPaths = (request.InputPaths ?? new List<string>())
             .Where(p => !string.IsNullOrWhiteSpace(p))
-            .Select(p => p)
             .ToList();
 
         if (inputPaths.Count == 0)
@@ -700,18 +699,18 @@ public sealed class DocumentWorkService
 
             var savedPath = _formatProfiles.ResolveSavedPath(result.Profile.Name, saveLocation);
 
-            var brandingSummary = result.Profile.Branding;
+            var profileBranding = result.Profile.Branding;
             // The summary lists whichever parts were captured, joined by " + ". For example, a
             // document with both parts gives "Cover page + Headers/Footers", and one with neither
             // gives "None captured".
-            var branding = brandingSummary is null || (!brandingSummary.HasCoverPage && !brandingSummary.HasHeadersFooters)
+            var brandingSummary = profileBranding is null || (!profileBranding.HasCoverPage && !profileBranding.HasHeadersFooters)
                 ? "None captured"
                 : string.Join(
                     " + ",
                     new[]
                         {
-                            brandingSummary.HasCoverPage ? "Cover page" : null,
-                            brandingSummary.HasHeadersFooters ? "Headers/Footers" : null
+                            profileBranding.HasCoverPage ? "Cover page" : null,
+                            profileBranding.HasHeadersFooters ? "Headers/Footers" : null
                         }
                         .Where(p => p != null));
 
@@ -733,7 +732,7 @@ public sealed class DocumentWorkService
                 SaveLocation = saveLocation.ToString(),
                 DurationMs = sw.ElapsedMilliseconds,
                 Warnings = warnings,
-                Branding = branding,
+                Branding = brandingSummary,
                 JobId = jobId
             };
         }
