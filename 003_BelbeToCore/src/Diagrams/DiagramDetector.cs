@@ -458,8 +458,8 @@ public class DiagramDetector
         string documentTitle,
         string currentTitle,
         string sectionText,
-        int consecutiveBullets,
-        int consecutiveNumbers,
+        int bulletCount,
+        int numberedCount,
         bool sectionHasMermaidDiagram,
         int endLine,
         bool isFinal)
@@ -474,7 +474,7 @@ public class DiagramDetector
         var lowerBody = sectionText.ToLowerInvariant();
 
         // Relaxed requirements for process-like and workflow content
-        var hasProcessContent = consecutiveBullets >= 3 || consecutiveNumbers >= 3;
+        var hasProcessContent = bulletCount >= 3 || numberedCount >= 3;
         // Prose counts only when it reaches 40 trimmed characters and a title or body cue marks
         // the section as a diagram kind. Three or more bullets or numbered items qualify on their
         // own.
@@ -561,9 +561,9 @@ public class DiagramDetector
             if (trimmed.StartsWith("```") && !trimmed.ToLower().Contains("mermaid"))
             {
                 var asciiLines = new StringBuilder();
-                var hasBoxChars = 0;
-                var hasArrows = 0;
-                var hasPipes = 0;
+                var boxCharCount = 0;
+                var arrowCount = 0;
+                var pipeCount = 0;
                 var lineCount = 0;
 
                 // The index moves past the opening fence and through the body. After the loop it
@@ -578,12 +578,12 @@ public class DiagramDetector
                     lineCount++;
 
                     // Count ASCII art indicators
-                    hasBoxChars += codeLine.Count(c =>
+                    boxCharCount += codeLine.Count(c =>
                         c == '┌' || c == '┐' || c == '└' || c == '┘' ||
                         c == '─' || c == '│' || c == '├' || c == '┤' ||
                         c == '┬' || c == '┴' || c == '┼');
-                    hasPipes += codeLine.Count(c => c == '|');
-                    hasArrows += codeLine.Count(c => c == '>' || c == '<') +
+                    pipeCount += codeLine.Count(c => c == '|');
+                    arrowCount += codeLine.Count(c => c == '>' || c == '<') +
                                 (codeLine.Contains("-->") ? 1 : 0) +
                                 (codeLine.Contains("<--") ? 1 : 0);
                     i++;
@@ -592,11 +592,11 @@ public class DiagramDetector
                 var asciiContent = asciiLines.ToString();
 
                 // Detect if this is ASCII art (many box chars, or pipe separators together with arrows)
-                bool isAsciiArt = (hasBoxChars > 10) || (hasPipes > 5 && hasArrows > 2);
+                bool isAsciiArt = (boxCharCount > 10) || (pipeCount > 5 && arrowCount > 2);
 
                 if (isAsciiArt && lineCount >= 5)
                 {
-                    LoggerFactory.Instance.Info($"[DiagramDetector] Found ASCII art diagram under '{currentHeading}': {hasBoxChars} box chars, {lineCount} lines");
+                    LoggerFactory.Instance.Info($"[DiagramDetector] Found ASCII art diagram under '{currentHeading}': {boxCharCount} box chars, {lineCount} lines");
 
                     // Determine diagram type from context
                     var diagramType = DetermineDiagramType(string.Empty, currentHeading, asciiContent);
@@ -987,8 +987,7 @@ public class DiagramDetector
         foreach (var prefType in preferredTypes)
         {
             var normalizedType = NormalizeDiagramTypeName(prefType);
-            int score = ScoreDiagramTypeMatch(lower, normalizedType);
-            scores[normalizedType] = score;
+            scores[normalizedType] = ScoreDiagramTypeMatch(lower, normalizedType);
         }
 
         // Return highest scoring preferred type
@@ -1389,7 +1388,7 @@ public class DiagramDetector
     private List<DetectedDiagram> DetectStateMachine(string content)
     {
         var diagrams = new List<DetectedDiagram>();
-        var states = new List<(string From, string To, string Label)>();
+        var transitions = new List<(string From, string To, string Label)>();
         
         // Look for state transition patterns
         var statePattern = @"\b(?:from\s+)?(\w+)\s+(?:to|becomes?|transitions? to|changes? to|moves? to)\s+(\w+)\b";
@@ -1402,11 +1401,11 @@ public class DiagramDetector
             
             if (!IsCommonWord(from) && !IsCommonWord(to) && from != to)
             {
-                states.Add((from, to, string.Empty));
+                transitions.Add((from, to, string.Empty));
             }
         }
         
-        if (states.Count >= 2)
+        if (transitions.Count >= 2)
         {
             var mermaidBuilder = new StringBuilder();
             mermaidBuilder.AppendLine("```mermaid");
@@ -1414,9 +1413,9 @@ public class DiagramDetector
 
             // Distinct removes repeated transitions before the cap of 10, since the labels are all
             // empty.
-            foreach (var state in states.Distinct().Take(10))
+            foreach (var transition in transitions.Distinct().Take(10))
             {
-                mermaidBuilder.AppendLine($"    {state.From} --> {state.To}");
+                mermaidBuilder.AppendLine($"    {transition.From} --> {transition.To}");
             }
 
             mermaidBuilder.AppendLine("```");

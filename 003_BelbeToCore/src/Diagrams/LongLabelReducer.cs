@@ -187,7 +187,7 @@ namespace BelbeTo.Core.Diagrams
         /// </summary>
         private static string CreateAcronym(string[] words, int maxLen)
         {
-            var sb = new List<char>();
+            var acronymChars = new List<char>();
             foreach (var w in words)
             {
                 string clean = Regex.Replace(w, @"[^A-Za-z0-9]", "");
@@ -202,20 +202,20 @@ namespace BelbeTo.Core.Diagrams
                     {
                         if (char.IsUpper(c))
                         {
-                            sb.Add(c);
-                            if (sb.Count >= maxLen) break;
+                            acronymChars.Add(c);
+                            if (acronymChars.Count >= maxLen) break;
                         }
                     }
                 }
                 else
                 {
                     // Standard words like "as", "aggregation", "manager" are reduced to a single letter ("A", "A", "M")
-                    sb.Add(char.ToUpperInvariant(clean[0]));
+                    acronymChars.Add(char.ToUpperInvariant(clean[0]));
                 }
 
-                if (sb.Count >= maxLen) break;
+                if (acronymChars.Count >= maxLen) break;
             }
-            return new string(sb.ToArray());
+            return new string(acronymChars.ToArray());
         }
 
         private static readonly Regex NodeWithQuotedLabel = new Regex(
