@@ -167,7 +167,7 @@ public class DocumentStyleManager
         // Add numbering for automatic figure numbering
         pPr.AppendChild(new NumberingProperties(
             new NumberingLevelReference { Val = 0 },
-            new NumberingId { Val = 1 }
+            new NumberingId { Val = FigureNumberingId }
         ));
         
         pPr.AppendChild(new Justification { Val = JustificationValues.Center });
@@ -382,7 +382,7 @@ public class DocumentStyleManager
 
         // Check if figure numbering already exists
         if (numberingPart.Numbering.Elements<NumberingInstance>()
-            .Any(ni => ni.NumberID?.Value == 1))
+            .Any(ni => ni.NumberID?.Value == FigureNumberingId))
         {
             return;
         }
@@ -411,7 +411,7 @@ public class DocumentStyleManager
         // Create numbering instance
         var numberingInstance = new NumberingInstance
         {
-            NumberID = 1
+            NumberID = FigureNumberingId
         };
         numberingInstance.AppendChild(new AbstractNumId { Val = 1 });
 

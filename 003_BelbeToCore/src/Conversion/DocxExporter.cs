@@ -1323,7 +1323,7 @@ namespace BelbeTo.Core.Conversion
                                 double nativeWidthInches = width / 300.0;
                                 // Scale is the target width in inches over the native width; 6
                                 // inches for a 4 inch native width gives 1.5.
-                                double currentScale = targetCx / 914400.0 / nativeWidthInches;
+                                double currentScale = (double)targetCx / EmusPerInch / nativeWidthInches;
                                 // With a 16 pt heading this gives 16 * 300 / 864 = 5.56, so with
                                 // that font size the 1.0 cap below is what binds.
                                 double headingScale = headingPoints * 300.0 / 864.0;
@@ -1379,7 +1379,7 @@ namespace BelbeTo.Core.Conversion
             var config = GetImageStyle(profile);
             // The width is at least 0.1 inch and at most the style's MaxWidthInches; Full uses the
             // Normal style's cap because GetImageStyle maps everything but Hero to Normal.
-            long cx = (long)(Math.Min(Math.Max(0.1, availInches * targetPercent), config.MaxWidthInches) * 914400);
+            long cx = (long)(Math.Min(Math.Max(0.1, availInches * targetPercent), config.MaxWidthInches) * EmusPerInch);
             // The 4:3 height here is only used by callers that have no real aspect ratio.
             long cy = (long)(cx * 0.75);
 
@@ -1490,10 +1490,10 @@ namespace BelbeTo.Core.Conversion
                 }
 
                 // Compute width, then cap the height and shrink the width to keep the aspect ratio.
-                long cx = (long)(Math.Max(0.1, availInches * targetPercent) * 914400);
+                long cx = (long)(Math.Max(0.1, availInches * targetPercent) * EmusPerInch);
                 long cy = (long)(cx * aspectRatio);
 
-                long maxCy = (long)(MaxHeightInches * 914400);
+                long maxCy = (long)(MaxHeightInches * EmusPerInch);
                 // A tall SVG is clamped to 7.5 inches high and its width is reduced to match; at a
                 // ratio of 2.0 a 3.25 inch width would give 6.5 inches, under the cap.
                 if (cy > maxCy)
@@ -1518,7 +1518,7 @@ namespace BelbeTo.Core.Conversion
         /// </summary>
         private DW.Drawing CreateImageElement(string relationshipId, string altText, long widthEmus, long heightEmus)
         {
-            var element = new DW.Drawing(
+            return new DW.Drawing(
                 new Inline(
                     new Extent() { Cx = widthEmus, Cy = heightEmus },
                     new EffectExtent()
@@ -1565,8 +1565,6 @@ namespace BelbeTo.Core.Conversion
                     DistanceFromRight = 0U
                 }
             );
-
-            return element;
         }
 
         /// <summary>

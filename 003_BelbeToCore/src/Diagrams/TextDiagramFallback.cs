@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;
-using PDSI = System.IO;
 
 namespace BelbeTo.Core.Diagrams;
 
@@ -67,12 +66,12 @@ public static class TextDiagramFallback
                 if (y > height - padding) break;
             }
 
-            var target = PDSI.Path.GetDirectoryName(outputPngPath);
-            if (!string.IsNullOrEmpty(target) && !PDSI.Directory.Exists(target)) PDSI.Directory.CreateDirectory(target);
+            var target = Path.GetDirectoryName(outputPngPath);
+            if (!string.IsNullOrEmpty(target) && !Directory.Exists(target)) Directory.CreateDirectory(target);
             bitmap.Save(outputPngPath, System.Drawing.Imaging.ImageFormat.Png);
             // Success is judged by the file existing after the save; any exception above also
             // yields false.
-            return PDSI.File.Exists(outputPngPath);
+            return File.Exists(outputPngPath);
         }
         catch
         {

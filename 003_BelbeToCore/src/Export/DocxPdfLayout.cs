@@ -655,8 +655,8 @@ internal sealed class DocxPdfLayout
         var extent = paragraph.Descendants<DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent>().FirstOrDefault();
         // Drawing extents are in EMUs, with 12,700 per point. Without an extent the image defaults
         // to 468 × 270 points, which is 5,943,600 × 3,429,000 EMUs.
-        var width = (float)(extent?.Cx?.Value ?? 468L * 12_700L) / 12_700f;
-        var height = (float)(extent?.Cy?.Value ?? 270L * 12_700L) / 12_700f;
+        var width = (extent?.Cx?.Value ?? 468L * 12_700L) / 12_700f;
+        var height = (extent?.Cy?.Value ?? 270L * 12_700L) / 12_700f;
 
         return new PdfImageBlock(
             RasterizeIfSvg(buffer.ToArray(), imagePart.ContentType),
@@ -819,7 +819,7 @@ internal sealed class DocxPdfLayout
         // Border size is in eighths of a point, so a size of 4 gives 0.5 points. A missing size
         // also gives 0.5 points.
         return border?.Size?.Value is { } eighthsOfAPoint
-            ? (float)eighthsOfAPoint / 8f
+            ? eighthsOfAPoint / 8f
             : 0.5f;
     }
 

@@ -23,8 +23,7 @@ public class MarkdownSanitizer
     public string Sanitize(string markdown, bool stripEmojis = false)
     {
         // The emoji count is discarded; use the other overload to report it.
-        int len;
-        return Sanitize(markdown, stripEmojis, out len);
+        return Sanitize(markdown, stripEmojis, out _);
     }
     
     /// <summary>
@@ -59,8 +58,7 @@ public class MarkdownSanitizer
 
     private string StripEmojisFromMarkdown(string markdown)
     {
-        int len;
-        return StripEmojisFromMarkdown(markdown, out len);
+        return StripEmojisFromMarkdown(markdown, out _);
     }
     
     private string StripEmojisFromMarkdown(string markdown, out int removed)
