@@ -90,15 +90,15 @@ public class AiFormatTrainingService
         try
         {
             // Multi-document training: aggregate style signals across all documents.
-            StyleFacts combinedFacts;
+            StyleFacts singleDocumentFacts;
 
             // Two or more paths go through the aggregating training session; a single path takes
             // the same extraction route as TrainFromDocumentAsync.
             if (paths.Count > 1)
             {
-                var coordinator = new TrainingService(new ProfileAggregator());
-                var session = coordinator.CreateSession(profileName, paths);
-                var trained = await coordinator.TrainAsync(
+                var trainingService = new TrainingService(new ProfileAggregator());
+                var session = trainingService.CreateSession(profileName, paths);
+                var trained = await trainingService.TrainAsync(
                     session,
                     aggregationOptions: null,
                     progress: null,
@@ -106,7 +106,7 @@ public class AiFormatTrainingService
                     captureBranding: captureBranding);
 
                 // The aggregated profile is used only when training completed with a profile; any
-                // other outcome becomes a failure, using the coordinator's message when one is
+                // other outcome becomes a failure, using the training service's message when one is
                 // given.
                 if (trained.Status == TrainingStatus.Completed && trained.TrainedProfile != null)
                 {
@@ -125,8 +125,8 @@ public class AiFormatTrainingService
                 return FormatProfileResult.CreateFailure(trained.ErrorMessage ?? "Multi-document style training failed");
             }
 
-            combinedFacts = _styleExtractor.Extract(paths[0]);
-            return await BuildProfileAsync(combinedFacts, profileName, paths[0], cancellationToken, captureBranding);
+            singleDocumentFacts = _styleExtractor.Extract(paths[0]);
+            return await BuildProfileAsync(singleDocumentFacts, profileName, paths[0], cancellationToken, captureBranding);
         }
         catch (Exception ex)
         {

@@ -19,26 +19,26 @@ namespace BelbeTo.Core.Models.Formatting
         {
             // A null style falls back to the neutral flow style, so the method never throws on
             // null input.
-            var adjustedStyle = style ?? DiagramStyleDefinition.CreateNeutralFlow();
+            var sourceStyle = style ?? DiagramStyleDefinition.CreateNeutralFlow();
 
             // Create a new copy to avoid modifying the original
             var newStyle = new DiagramStyleDefinition
             {
-                Name = adjustedStyle.Name,
-                DiagramKind = adjustedStyle.DiagramKind,
-                Direction = adjustedStyle.Direction,
-                Renderer = adjustedStyle.Renderer,
-                BackgroundColor = adjustedStyle.BackgroundColor,
-                WrapLabels = adjustedStyle.WrapLabels,
-                LabelMaxLength = adjustedStyle.LabelMaxLength,
-                MermaidConfig = DeepCopy(adjustedStyle.MermaidConfig) ?? MermaidConfigDefinition.CreateDefault(),
-                ThemeVariables = DeepCopy(adjustedStyle.ThemeVariables) ?? MermaidThemeVariablesDefinition.CreateNeutral(),
-                Template = adjustedStyle.Template,
-                NodeStyles = new Dictionary<string, string>(adjustedStyle.NodeStyles),
-                EdgeStyles = new Dictionary<string, string>(adjustedStyle.EdgeStyles),
-                Scale = adjustedStyle.Scale,
-                FontSize = adjustedStyle.FontSize,
-                Description = adjustedStyle.Description
+                Name = sourceStyle.Name,
+                DiagramKind = sourceStyle.DiagramKind,
+                Direction = sourceStyle.Direction,
+                Renderer = sourceStyle.Renderer,
+                BackgroundColor = sourceStyle.BackgroundColor,
+                WrapLabels = sourceStyle.WrapLabels,
+                LabelMaxLength = sourceStyle.LabelMaxLength,
+                MermaidConfig = DeepCopy(sourceStyle.MermaidConfig) ?? MermaidConfigDefinition.CreateDefault(),
+                ThemeVariables = DeepCopy(sourceStyle.ThemeVariables) ?? MermaidThemeVariablesDefinition.CreateNeutral(),
+                Template = sourceStyle.Template,
+                NodeStyles = new Dictionary<string, string>(sourceStyle.NodeStyles),
+                EdgeStyles = new Dictionary<string, string>(sourceStyle.EdgeStyles),
+                Scale = sourceStyle.Scale,
+                FontSize = sourceStyle.FontSize,
+                Description = sourceStyle.Description
             };
 
             // Adjust Mermaid config for flowcharts

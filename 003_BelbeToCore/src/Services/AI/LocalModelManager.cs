@@ -30,7 +30,7 @@ public class LocalModelManager : ILocalModelManager
         IProgress<ModelDownloadProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
-        var modelPath = GetModelFilePath(modelId);
+        var modelPath = GetModelDirectory(modelId);
 
         // A folder counts as installed only with at least one .gguf directly inside it; subfolders
         // are not searched, and an empty folder reports null.
@@ -59,7 +59,7 @@ public class LocalModelManager : ILocalModelManager
     /// <inheritdoc />
     public Task<ModelInfo?> GetModelInfoAsync(string modelId)
     {
-        var modelPath = GetModelFilePath(modelId);
+        var modelPath = GetModelDirectory(modelId);
         var isInstalled = Directory.Exists(modelPath) && Directory.GetFiles(modelPath, "*.gguf").Length > 0;
 
         var info = new ModelInfo
@@ -90,7 +90,7 @@ public class LocalModelManager : ILocalModelManager
             var files = Directory.GetFiles(dir, "*.gguf");
             if (files.Length > 0)
             {
-                // The folder name is the model ID; GetModelFilePath leaves it unchanged only when
+                // The folder name is the model ID; GetModelDirectory leaves it unchanged only when
                 // it holds no invalid characters, which a real folder name cannot.
                 var modelId = Path.GetFileName(dir);
                 var info = await GetModelInfoAsync(modelId);
@@ -107,7 +107,7 @@ public class LocalModelManager : ILocalModelManager
     /// <inheritdoc />
     public Task<bool> DeleteModelAsync(string modelId)
     {
-        var modelPath = GetModelFilePath(modelId);
+        var modelPath = GetModelDirectory(modelId);
 
         // A missing folder returns false, the same as a failed delete, so callers cannot tell the
         // two apart.
@@ -149,7 +149,7 @@ public class LocalModelManager : ILocalModelManager
     /// distinct IDs can share one directory. Path.Combine then keeps the result inside the base
     /// folder.
     /// </summary>
-    private string GetModelFilePath(string modelId)
+    private string GetModelDirectory(string modelId)
     {
         // Sanitize model ID for filesystem (replace invalid file name characters with _)
         var safeName = string.Join("_", modelId.Split(Path.GetInvalidFileNameChars()));

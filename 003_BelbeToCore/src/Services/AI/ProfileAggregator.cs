@@ -544,8 +544,8 @@ public class ProfileAggregator : IProfileAggregator
         AggregationOptions options)
     {
         var values = instances.Select(i => i.Style.FontFamily).ToList();
-        var weights_list = instances.Select(i => weights[i.Document.FilePath]).ToList();
-        return AggregateStringValue(values, weights_list, options);
+        var instanceWeights = instances.Select(i => weights[i.Document.FilePath]).ToList();
+        return AggregateStringValue(values, instanceWeights, options);
     }
 
     private string? AggregateColor(
@@ -554,8 +554,8 @@ public class ProfileAggregator : IProfileAggregator
         AggregationOptions options)
     {
         var values = instances.Select(i => i.Style.Color).ToList();
-        var weights_list = instances.Select(i => weights[i.Document.FilePath]).ToList();
-        return AggregateStringValue(values, weights_list, options);
+        var instanceWeights = instances.Select(i => weights[i.Document.FilePath]).ToList();
+        return AggregateStringValue(values, instanceWeights, options);
     }
 
     /// <summary>

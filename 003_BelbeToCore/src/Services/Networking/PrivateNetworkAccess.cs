@@ -508,14 +508,14 @@ public static class PrivateNetworkAccess
         network = IPAddress.None;
         prefixLength = 0;
 
-        var slash = value.Split('/', 2, StringSplitOptions.TrimEntries);
-        if (slash.Length != 2)
+        var parts = value.Split('/', 2, StringSplitOptions.TrimEntries);
+        if (parts.Length != 2)
             return false;
 
-        if (!IPAddress.TryParse(StripBrackets(slash[0]), out var parsed) || parsed is null)
+        if (!IPAddress.TryParse(StripBrackets(parts[0]), out var parsed) || parsed is null)
             return false;
 
-        if (!int.TryParse(slash[1], out var prefix))
+        if (!int.TryParse(parts[1], out var prefix))
             return false;
 
         // An IPv4-mapped IPv6 network is stored as IPv4, so its prefix drops the 96 mapped bits:

@@ -265,9 +265,9 @@ namespace BelbeTo.Core.Services.Performance
                 var cpuUsedMs = (endTime - startTime).TotalMilliseconds;
                 // CPU milliseconds available in the 100 ms window across all cores. E.g. with 8
                 // cores that is 800 ms, so 200 ms of process CPU time reports 25%.
-                var totalMsPerSecond = 100 * Environment.ProcessorCount;
+                var availableCpuMsInWindow = 100 * Environment.ProcessorCount;
                 // Clamped because time measurement jitter can push the ratio above 100.
-                return Math.Min(100, (cpuUsedMs / totalMsPerSecond) * 100);
+                return Math.Min(100, (cpuUsedMs / availableCpuMsInWindow) * 100);
             }
             catch
             {
@@ -383,18 +383,18 @@ namespace BelbeTo.Core.Services.Performance
 
                 // Fields are read by position, so their order must match the --query-gpu list
                 // above.
-                var lines = output.Trim().Split(',');
-                if (lines.Length < 6)
+                var fields = output.Trim().Split(',');
+                if (fields.Length < 6)
                     return null;
 
-                var gpuName = lines[0].Trim();
+                var gpuName = fields[0].Trim();
                 // Parsing uses the current culture; any parse exception is caught below and yields
                 // null.
-                var utilization = double.Parse(lines[1].Trim());
-                var totalMem = long.Parse(lines[2].Trim());
-                var usedMem = long.Parse(lines[3].Trim());
-                var freeMem = long.Parse(lines[4].Trim());
-                var temperature = double.Parse(lines[5].Trim());
+                var utilization = double.Parse(fields[1].Trim());
+                var totalMem = long.Parse(fields[2].Trim());
+                var usedMem = long.Parse(fields[3].Trim());
+                var freeMem = long.Parse(fields[4].Trim());
+                var temperature = double.Parse(fields[5].Trim());
 
                 return (gpuName, utilization, totalMem, usedMem, freeMem, temperature);
             }
