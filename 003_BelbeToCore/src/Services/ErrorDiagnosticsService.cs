@@ -328,7 +328,7 @@ namespace BelbeTo.Core.Services
             {
                 var caps = await _gpuDetector.DetectCapabilitiesAsync().ConfigureAwait(false);
                 // Formatted as "vendor name | Backend: provider | Mode: GPU or CPU".
-                var mode = caps.HasGpuAcceleration ? "GPU" : $"CPU";
+                var mode = caps.HasGpuAcceleration ? "GPU" : "CPU";
                 return $"{caps.GpuVendor} {caps.GpuName} | Backend: {caps.RecommendedProvider} | Mode: {mode}";
             }
             catch { return null; }

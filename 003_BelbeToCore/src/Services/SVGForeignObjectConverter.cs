@@ -111,8 +111,8 @@ public static class SvgForeignObjectConverter
             var (txOffset, tyOffset) = GetAggregateTranslate(foreignObject);
             // Explicit x/y are used only when both are present; with either missing, the box
             // centre is taken from width and height alone.
-            var usedHtmlXY = !string.IsNullOrWhiteSpace(xAttr) && !string.IsNullOrWhiteSpace(yAttr);
-            // These fallbacks to the summed ancestor translation only matter when usedHtmlXY is
+            var hasExplicitXY = !string.IsNullOrWhiteSpace(xAttr) && !string.IsNullOrWhiteSpace(yAttr);
+            // These fallbacks to the summed ancestor translation only matter when hasExplicitXY is
             // true, and then they are never chosen, so the translation never reaches the output
             // position.
             var xStr = string.IsNullOrWhiteSpace(xAttr) ? txOffset.ToString() : xAttr!;
@@ -139,7 +139,7 @@ public static class SvgForeignObjectConverter
             var heightVal = double.TryParse(height, NumberStyles.Float, CultureInfo.InvariantCulture, out var h) ? h : 20;
             double centerX;
             double centerY;
-            if (usedHtmlXY)
+            if (hasExplicitXY)
             {
                 var xNum = double.TryParse(xStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var cx) ? cx : 0;
                 var yNum = double.TryParse(yStr, NumberStyles.Float, CultureInfo.InvariantCulture, out var cy) ? cy : 0;
@@ -160,7 +160,6 @@ public static class SvgForeignObjectConverter
             var fontFamily = ExtractStyleValue(foreignObject, "font-family", "Arial, sans-serif");
             var fontWeight = ExtractStyleValue(foreignObject, "font-weight", "normal");
 
-            var anchor = "middle";
 
             // Convert font size to numeric for calculations
             var fontSizeValue = 12.0; // default
@@ -178,8 +177,8 @@ public static class SvgForeignObjectConverter
             
             // Estimate max chars per line conservatively to avoid overflow when rasterizing
             var maxCharsPerLine = EstimateMaxCharsPerLine(widthVal, fontSizeValue, textContent);
-            var exWrapped = WrapText(textContent, maxCharsPerLine);
-            var lines = exWrapped.Split('\n').Where(l => l != null).ToArray();
+            var wrapped = WrapText(textContent, maxCharsPerLine);
+            var lines = wrapped.Split('\n').Where(l => l != null).ToArray();
             // Split never returns an empty array, so this only guards against a future change to
             // the split.
             if (lines.Length == 0) lines = [textContent];
@@ -188,13 +187,13 @@ public static class SvgForeignObjectConverter
             var totalTextHeight = lines.Length * lineHeight;
             
             // Center multi-line text vertically
-            var centerY_adjusted = centerY - (totalTextHeight / 2) + (lineHeight / 2);
+            var firstLineY = centerY - (totalTextHeight / 2) + (lineHeight / 2);
             
             // Create text element with tspans for each line
             var textElement = new XElement(ns + "text",
                 new XAttribute("x", centerX.ToString("F2", CultureInfo.InvariantCulture)),
-                new XAttribute("y", centerY_adjusted.ToString("F2", CultureInfo.InvariantCulture)),
-                new XAttribute("text-anchor", anchor),
+                new XAttribute("y", firstLineY.ToString("F2", CultureInfo.InvariantCulture)),
+                new XAttribute("text-anchor", "middle"),
                 new XAttribute("dominant-baseline", "central"),
                 new XAttribute("fill", "#111111"),
                 new XAttribute("font-size", fontSize),

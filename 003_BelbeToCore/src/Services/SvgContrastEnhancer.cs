@@ -233,7 +233,6 @@ namespace BelbeTo.Core.Services
                         || string.Equals(fill, "white", System.StringComparison.OrdinalIgnoreCase)
                         || IsNearWhite(fill)
                         || string.Equals(fill, "#f4f4f4", System.StringComparison.OrdinalIgnoreCase)
-                        || string.Equals(fill, "#F4F4F4", System.StringComparison.OrdinalIgnoreCase)
                         || cls.Contains("row-rect", System.StringComparison.OrdinalIgnoreCase)
                         || cls.Contains("outer-path", System.StringComparison.OrdinalIgnoreCase);
 
@@ -542,11 +541,11 @@ namespace BelbeTo.Core.Services
                 {
                     // The class names are matched case-insensitively, so "key", "type" and "odd"
                     // in any case qualify a row container for the wider search.
-                    bool isEvenOdd = cls.Contains("Odd", System.StringComparison.OrdinalIgnoreCase)
+                    bool isRowContainer = cls.Contains("Odd", System.StringComparison.OrdinalIgnoreCase)
                         || cls.Contains("key", System.StringComparison.OrdinalIgnoreCase)
                         || cls.Contains("type", System.StringComparison.OrdinalIgnoreCase);
 
-                    if (isEvenOdd)
+                    if (isRowContainer)
                     {
                         // Search the first shapes under this container for a background fill.
                         foreach (XElement sib in parent.Descendants().Where(IsShapeElement).Take(6))
@@ -759,7 +758,7 @@ namespace BelbeTo.Core.Services
                 // An existing background that is not near-white is reset to white.
                 if (!IsNearWhite(existing.Attribute("fill")?.Value))
                 {
-                    existing.SetAttributeValue("fill", "#FFFFFF");
+                    existing.SetAttributeValue("fill", PageBackground);
                     return true;
                 }
 
@@ -772,7 +771,7 @@ namespace BelbeTo.Core.Services
                 new XAttribute("y", "0"),
                 new XAttribute("width", "100%"),
                 new XAttribute("height", "100%"),
-                new XAttribute("fill", "#FFFFFF"),
+                new XAttribute("fill", PageBackground),
                 new XAttribute("data-mdw-bg", "1"));
 
             // Added as the first child so it is painted under everything else.

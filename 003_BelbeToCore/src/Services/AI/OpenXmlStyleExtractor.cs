@@ -373,11 +373,11 @@ namespace BelbeTo.Core.Services.AI
                 {
                     // Top and bottom margins are signed and may be negative. Left and right are
                     // unsigned and are cast directly.
-                    layout.MarginTopTwips = int.Parse(pageMargin.Top.Value.ToString());
+                    layout.MarginTopTwips = pageMargin.Top.Value;
                 }
                 if (pageMargin.Bottom != null)
                 {
-                    layout.MarginBottomTwips = int.Parse(pageMargin.Bottom.Value.ToString());
+                    layout.MarginBottomTwips = pageMargin.Bottom.Value;
                 }
                 if (pageMargin.Left != null)
                 {
@@ -435,7 +435,7 @@ namespace BelbeTo.Core.Services.AI
                     if (leftMargin.HasValue)
                     {
                         // The left cell margin alone stands for all cell padding.
-                        styleInfo.CellPaddingTwips = (int)leftMargin.Value;
+                        styleInfo.CellPaddingTwips = leftMargin.Value;
                     }
                 }
             }

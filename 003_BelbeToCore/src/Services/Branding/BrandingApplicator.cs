@@ -521,7 +521,7 @@ public sealed partial class BrandingApplicator
         // Headers are inserted before footers, in default, first, even order, at the start of the
         // section. The single counter keeps footers directly after headers.
         var orderedTypes = new[] { HeaderFooterValues.Default, HeaderFooterValues.First, HeaderFooterValues.Even };
-        int hdrInsertIndex = 0;
+        int insertIndex = 0;
         foreach (var t in orderedTypes)
         {
             if (!headerRelIds.TryGetValue(t, out var id))
@@ -529,7 +529,7 @@ public sealed partial class BrandingApplicator
                 continue;
             }
 
-            section.InsertAt(new HeaderReference { Type = t, Id = id }, hdrInsertIndex++);
+            section.InsertAt(new HeaderReference { Type = t, Id = id }, insertIndex++);
         }
 
         foreach (var t in orderedTypes)
@@ -539,7 +539,7 @@ public sealed partial class BrandingApplicator
                 continue;
             }
 
-            section.InsertAt(new FooterReference { Type = t, Id = id }, hdrInsertIndex++);
+            section.InsertAt(new FooterReference { Type = t, Id = id }, insertIndex++);
         }
     }
 
@@ -779,7 +779,7 @@ public sealed partial class BrandingApplicator
                 continue;
             }
 
-            targetStylePart.Styles.AppendChild((Style)templateStyle.CloneNode(true));
+            targetStylePart.Styles.AppendChild(templateStyle.CloneNode(true));
             existingIds.Add(styleId);
             changed = true;
         }
@@ -817,7 +817,7 @@ public sealed partial class BrandingApplicator
             var existing = targetStylePart.Styles.Elements<Style>().FirstOrDefault(s => string.Equals(s.StyleId?.Value, id, StringComparison.OrdinalIgnoreCase));
             existing?.Remove();
 
-            targetStylePart.Styles.AppendChild((Style)templateStyle.CloneNode(true));
+            targetStylePart.Styles.AppendChild(templateStyle.CloneNode(true));
             changed = true;
         }
 

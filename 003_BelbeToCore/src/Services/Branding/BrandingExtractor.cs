@@ -132,11 +132,11 @@ public partial class BrandingExtractor
     {
         // Any direct-child SdtBlock tagged with the "Cover Pages" gallery counts, not only the
         // body's first element. A match replaces the heuristic scan entirely.
-        var leadingSdt = body.Elements<SdtBlock>().FirstOrDefault(sdt =>
+        var coverPageSdt = body.Elements<SdtBlock>().FirstOrDefault(sdt =>
             string.Equals(sdt.SdtProperties?.Descendants<DocPartGallery>().FirstOrDefault()?.Val?.Value, "Cover Pages", StringComparison.OrdinalIgnoreCase));
-        if (leadingSdt != null)
+        if (coverPageSdt != null)
         {
-            return [leadingSdt];
+            return [coverPageSdt];
         }
 
         // Title-ish run-at-top detection.
@@ -549,7 +549,7 @@ public partial class BrandingExtractor
         // Only the header/footer reference elements are hashed, not their content. With r:id
         // stripped, this leaves mainly their types, plus every image hash collected so far,
         // including cover images.
-        capture.Fingerprint = ComputeFingerprint(headerRefs.Cast<OpenXmlElement>().Concat(footerRefs.Cast<OpenXmlElement>()), context.ImagesBySha256.Keys);
+        capture.Fingerprint = ComputeFingerprint(headerRefs.Cast<OpenXmlElement>().Concat(footerRefs), context.ImagesBySha256.Keys);
         capture.Images = context.HeaderFooterImageManifest;
         context.HeaderFooterCaptured = true;
 
