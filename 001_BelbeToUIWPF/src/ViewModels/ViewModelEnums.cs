@@ -1,16 +1,3 @@
-using System.Security.Cryptography;
-using System.Runtime.CompilerServices;
-using System.Windows;
-using BelbeTo.UI.WPF;
-using BelbeTo.UI.WPF.Models;
-using BelbeTo.UI.WPF.Services;
-using BelbeTo.Core;
-using BelbeTo.Core.Models;
-using BelbeTo.Core.Services;
-using DocumentFormat.OpenXml.Packaging;
-using MaterialDesignThemes.Wpf;
-using System.Collections.Concurrent;
-
 namespace BelbeTo.UI.WPF.ViewModels
 {
     /// <summary>
