@@ -242,7 +242,7 @@ public class DocumentStyleManager
             {
                 // Each level's text repeats every parent counter, so level 0 gives "%1." and level
                 // 2 gives "%1.%2.%3.", which displays like "1.2.3.".
-                var pattern = string.Join(".", Enumerable.Range(1, level + 1).Select(n => $"%{n}")) + ".";
+                var pattern = HeadingLevelText(level);
                 var definitionLevel = new Level { LevelIndex = level };
                 definitionLevel.AppendChild(new StartNumberingValue { Val = 1 });
                 definitionLevel.AppendChild(new NumberingFormat { Val = NumberFormatValues.Decimal });
@@ -295,8 +295,11 @@ public class DocumentStyleManager
             .FirstOrDefault(a => a.AbstractNumberId?.Value == abstractId)?
             .Elements<Level>().FirstOrDefault(l => l.LevelIndex?.Value == MaxHeadingLevel - 1)?
             .GetFirstChild<LevelText>()?.Val?.Value;
-        return lastLevelText == string.Join(".", Enumerable.Range(1, MaxHeadingLevel).Select(n => $"%{n}")) + ".";
+        return lastLevelText == HeadingLevelText(MaxHeadingLevel - 1);
     }
+
+    private static string HeadingLevelText(int level) =>
+        string.Join(".", Enumerable.Range(1, level + 1).Select(n => $"%{n}")) + ".";
 
     private void AddTableOfContentsStyles(Styles styles)
     {
