@@ -2,6 +2,8 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
 using BelbeTo.CLI.Commands;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Wordprocessing;
 using Xunit;
 
 namespace BelbeTo.Tests;
@@ -12,8 +14,9 @@ public sealed class PdfTests : IDisposable
 
     public void Dispose() => Directory.Delete(_dir, true);
 
-    // Text of each page, whitespace removed, read through the fonts' ToUnicode maps.
-    private static List<string> PageTexts(string pdfPath)
+    // Text of each page, whitespace removed, read through the fonts' ToUnicode maps; each page's
+    // content stream goes to contents when it is given.
+    private static List<string> PageTexts(string pdfPath, List<string>? contents = null)
     {
         var pdf = Encoding.Latin1.GetString(File.ReadAllBytes(pdfPath));
         var objects = Regex.Matches(pdf, @"(\d+) 0 obj(.*?)endobj", RegexOptions.Singleline)
@@ -47,7 +50,9 @@ public sealed class PdfTests : IDisposable
             var fonts = Regex.Matches(page, @"/(F\d+) (\d+) 0 R").ToDictionary(m => m.Groups[1].Value, m => CMap(m.Groups[2].Value));
             var text = new StringBuilder();
             var font = fonts.Values.First();
-            foreach (Match op in Regex.Matches(Stream(Regex.Match(page, @"/Contents (\d+)").Groups[1].Value), @"/(F\d+) [\d.]+ Tf|<([0-9A-F]+)> Tj"))
+            var content = Stream(Regex.Match(page, @"/Contents (\d+)").Groups[1].Value);
+            contents?.Add(content);
+            foreach (Match op in Regex.Matches(content, @"/(F\d+) [\d.]+ Tf|<([0-9A-F]+)> Tj"))
             {
                 if (op.Groups[1].Success) { font = fonts[op.Groups[1].Value]; continue; }
                 for (var i = 0; i < op.Groups[2].Length; i += 4)
@@ -110,5 +115,44 @@ public sealed class PdfTests : IDisposable
         Assert.Matches("OneFirst.TwoSecond.(Page1of3)?$", pages[0]);
         Assert.Matches("^(paged)?ThreeThird.SubFourth.(Page2of3)?$", pages[1]);
         Assert.Matches("^(paged)?FourFifth.", pages[2]);
+    }
+
+    [Fact]
+    public async Task ConvertDocxPdf_KeepsLinkAndFieldTextNumbersSubListsAndHonoursBordersAndDefaultStyle()
+    {
+        const string W = "xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"";
+        static string P(string text, string properties = "") => $"<w:p>{properties}<w:r><w:t xml:space=\"preserve\">{text}</w:t></w:r></w:p>";
+        static string Item(string text, int level) => P(text, $"<w:pPr><w:numPr><w:ilvl w:val=\"{level}\"/><w:numId w:val=\"1\"/></w:numPr></w:pPr>");
+        static string Run(string inner) => $"<w:r>{inner}</w:r>";
+        var input = Path.Combine(_dir, "word.docx");
+        using (var document = WordprocessingDocument.Create(input, DocumentFormat.OpenXml.WordprocessingDocumentType.Document))
+        {
+            var main = document.AddMainDocumentPart();
+            main.Document = new Document($"<w:document {W}><w:body>" +
+                "<w:p><w:r><w:t xml:space=\"preserve\">See </w:t></w:r><w:hyperlink w:anchor=\"x\"><w:r><w:t>LinkText</w:t></w:r></w:hyperlink></w:p>" +
+                "<w:p>" + Run("<w:t xml:space=\"preserve\">Ref </w:t>") + Run("<w:fldChar w:fldCharType=\"begin\"/>") + Run("<w:instrText> REF _Ref1 \\h </w:instrText>") +
+                Run("<w:fldChar w:fldCharType=\"separate\"/>") + Run("<w:t>CachedRef</w:t>") + Run("<w:fldChar w:fldCharType=\"end\"/>") +
+                "<w:fldSimple w:instr=\" REF _Ref2 \">" + Run("<w:t>SimpleRef</w:t>") + "</w:fldSimple></w:p>" +
+                Item("A", 0) + Item("a", 1) + Item("b", 1) + Item("B", 0) + Item("c", 1) +
+                "<w:tbl><w:tblPr><w:tblBorders><w:top w:val=\"none\"/><w:left w:val=\"none\"/><w:bottom w:val=\"none\"/><w:right w:val=\"none\"/>" +
+                "<w:insideH w:val=\"none\"/><w:insideV w:val=\"none\"/></w:tblBorders></w:tblPr><w:tr><w:tc>" + P("Cell1") + "</w:tc><w:tc>" + P("Cell2") + "</w:tc></w:tr></w:tbl>" +
+                P("End") + "</w:body></w:document>");
+            main.AddNewPart<StyleDefinitionsPart>().Styles = new Styles($"<w:styles {W}><w:style w:type=\"paragraph\" w:default=\"1\" w:styleId=\"BodyText\">" +
+                "<w:name w:val=\"Body Text\"/><w:rPr><w:sz w:val=\"40\"/></w:rPr></w:style></w:styles>");
+            main.AddNewPart<NumberingDefinitionsPart>().Numbering = new Numbering($"<w:numbering {W}><w:abstractNum w:abstractNumId=\"0\">" +
+                "<w:lvl w:ilvl=\"0\"><w:numFmt w:val=\"decimal\"/><w:lvlText w:val=\"%1.\"/></w:lvl><w:lvl w:ilvl=\"1\"><w:numFmt w:val=\"decimal\"/><w:lvlText w:val=\"%1.%2\"/></w:lvl>" +
+                "</w:abstractNum><w:num w:numId=\"1\"><w:abstractNumId w:val=\"0\"/></w:num></w:numbering>");
+        }
+        var options = ConvertTests.Options(input, _dir);
+        options.ExportPdf = true;
+
+        Assert.Equal(0, await ConvertCommand.ExecuteAsync(options));
+
+        var contents = new List<string>();
+        Assert.Equal("SeeLinkTextRefCachedRefSimpleRef1.A1.1a1.2b2.B2.1cCell1Cell2End", Assert.Single(PageTexts(Path.Combine(_dir, "word.formatted.pdf"), contents)));
+        // The only rectangle is the page background: no table border is drawn. Body text uses the
+        // default paragraph style's 20-point size.
+        Assert.Single(Regex.Matches(contents[0], @" re\n"));
+        Assert.Matches(@"/F\d+ 20 Tf", contents[0]);
     }
 }

@@ -483,12 +483,20 @@ internal sealed class DocxPdfLayout
                 {
                     var run = simpleField.Descendants<Run>().FirstOrDefault();
                     var resolved = ResolveFieldValue(simpleField.Instruction?.Value, ResolveRunStyle(style, run?.RunProperties));
+                    // An unsupported field keeps the result text Word stored for it.
+                    resolved ??= string.IsNullOrEmpty(simpleField.InnerText)
+                        ? null
+                        : new PdfRun(simpleField.InnerText, ResolveRunStyle(style, run?.RunProperties), PdfFieldValueSource.Literal);
                     if (resolved is not null)
                     {
                         runs.Add(resolved);
                     }
                     break;
                 }
+                // A hyperlink's runs are read the same way as the paragraph's own runs.
+                case Hyperlink hyperlink when !inResult:
+                    runs.AddRange(ReadRunsWithResolvedFieldValues(hyperlink, style));
+                    break;
                 // A complex field is split over several runs: Begin starts collecting the
                 // instruction, Separate resolves it using the formatting of the Begin run, and End
                 // closes it. Nested fields are not tracked, so an inner Begin restarts the
@@ -504,8 +512,10 @@ internal sealed class DocxPdfLayout
                     else if (fieldChar.FieldCharType?.Value == FieldCharValues.Separate)
                     {
                         inComplexField = false;
-                        inResult = true;
                         var resolved = ResolveFieldValue(instruction.ToString(), ResolveRunStyle(style, instructionProperties));
+                        // An unsupported field resolves to null and keeps the result text Word
+                        // stored for it.
+                        inResult = resolved is not null;
                         if (resolved is not null)
                         {
                             runs.Add(resolved);
@@ -528,9 +538,8 @@ internal sealed class DocxPdfLayout
                     }
                     break;
                 }
-                // Runs in the cached result part of a field are skipped, so the value resolved at
-                // Separate replaces the stale text Word stored there. A field that resolves to
-                // null therefore shows nothing.
+                // Runs in the cached result part of a resolved field are skipped, so the value
+                // resolved at Separate replaces the stale text Word stored there.
                 case Run run when !inResult:
                 {
                     var text = run.InnerText;
@@ -572,8 +581,7 @@ internal sealed class DocxPdfLayout
             case "DOCPROPERTY":
                 return new PdfRun(ResolveDocProperty(trimmed) ?? string.Empty, style, PdfFieldValueSource.Literal);
             default:
-                // Unsupported fields return null. For complex fields this drops their cached
-                // result text as well.
+                // Unsupported fields return null, and then keep the result text cached for them.
                 return null;
         }
     }
@@ -811,7 +819,7 @@ internal sealed class DocxPdfLayout
 
     internal static bool IsVisible(BorderType? border)
     {
-        return border?.Val?.Value is not null && border.Val.Value != BorderValues.Nil;
+        return border?.Val?.Value is not null && border.Val.Value != BorderValues.Nil && border.Val.Value != BorderValues.None;
     }
 
     internal static float WidthPoints(BorderType? border)
@@ -833,7 +841,9 @@ internal sealed class DocxPdfLayout
 
     private ResolvedPdfStyle ResolveParagraphStyle(Paragraph? paragraph, ParagraphProperties? directProperties)
     {
-        var styleId = directProperties?.ParagraphStyleId?.Val?.Value;
+        // A paragraph without a style id takes the document's default paragraph style.
+        var styleId = directProperties?.ParagraphStyleId?.Val?.Value
+            ?? _styles.Values.FirstOrDefault(style => style.Type?.Value == StyleValues.Paragraph && style.Default?.Value == true)?.StyleId?.Value;
         return ResolveStyleProperties(styleId).ApplyParagraphProperties(directProperties);
     }
 
@@ -887,17 +897,26 @@ internal sealed class DocxPdfLayout
         var isBullet = levelDefinition.NumberingFormat?.Val?.Value == NumberFormatValues.Bullet;
         var text = levelDefinition.LevelText?.Val?.Value ?? string.Empty;
         var key = (numberId.Value, level);
-        // Counters are kept per numbering instance and level and never reset, so a nested level
-        // keeps counting after its parent advances. Only the current level's placeholder is
-        // replaced, so markers such as "%1.%2" keep "%1" as literal text.
+        // Counters are kept per numbering instance and level, and a deeper level starts again
+        // when its parent advances.
         var ordinal = _numberingCounters.TryGetValue(key, out var current) ? current + 1 : 1;
         _numberingCounters[key] = ordinal;
+        foreach (var deeper in _numberingCounters.Keys.Where(item => item.NumberId == numberId.Value && item.Level > level).ToList())
+        {
+            _numberingCounters.Remove(deeper);
+        }
 
-        // Level text placeholders are one-based: level N is written as "%N+1".
+        // Level text placeholders are one-based: level N is written as "%N+1". Each placeholder
+        // takes its own level's count and format, so "%1.%2" under the second item gives "2.1".
         var markerText = isBullet
             ? text
-            : text.Replace($"%{level + 1}", ListStyleFormatter.FormatOrderedNumber(
-                ordinal, levelDefinition.NumberingFormat?.Val?.InnerText));
+            : Regex.Replace(text, "%([1-9])", placeholder =>
+            {
+                var placeholderLevel = placeholder.Groups[1].Value[0] - '1';
+                return ListStyleFormatter.FormatOrderedNumber(
+                    _numberingCounters.GetValueOrDefault((numberId.Value, placeholderLevel), 1),
+                    definition!.Elements<Level>().FirstOrDefault(item => item.LevelIndex?.Value == placeholderLevel)?.NumberingFormat?.Val?.InnerText);
+            });
 
         return new PdfListMarker(
             markerText,
