@@ -129,8 +129,9 @@ public class ApiTests : IDisposable
         Assert.False(File.Exists(Path.ChangeExtension(outside, ".docx")));
 
         // As /v1/format/batch does: expand (reserving files), one scheduled job per file, one report.
-        for (var i = 1; i <= 3; i++) Md($"batch/doc{i}.md", $"# Doc {i}\n");
-        var request = new FormatBatchRequest { InputDirectory = Path.Combine(_dir, "root", "batch"), InputPattern = "*.md", OutputDirectory = Path.Combine(_dir, "root", "out") };
+        // Recursive: the third file shares doc1's name in a subfolder and keeps that subfolder.
+        for (var i = 1; i <= 3; i++) Md(i == 3 ? "batch/sub/doc1.md" : $"batch/doc{i}.md", $"# Doc {i}\n");
+        var request = new FormatBatchRequest { InputDirectory = Path.Combine(_dir, "root", "batch"), InputPattern = "*.md", Recursive = true, OutputDirectory = Path.Combine(_dir, "root", "out") };
         Assert.True(_work.TryExpandBatchInputs(request, _license, out var inputs, out var batchId, out _, out var notice));
         var results = await Task.WhenAll(inputs.Select(p => _scheduler.RunAsync("format_path", p, ct =>
             _work.FormatPathAsync(DocumentWorkService.CreateFormatRequestForBatchFile(request, p), _license.Entitlements, ct), CancellationToken.None)));
@@ -139,6 +140,7 @@ public class ApiTests : IDisposable
         Assert.Null(notice);
         Assert.Equal((3, 3), (batch.MatchedCount, batch.SuccessCount));
         Assert.Contains("Doc 2", Text(Path.Combine(_dir, "root", "out", "doc2.docx")));
+        Assert.Contains("Doc 3", Text(Path.Combine(_dir, "root", "out", "sub", "doc1.docx")));
 
         // Free tier: 5 files per API session; 5 are reserved now, so the next batch is refused.
         Assert.False(_work.TryExpandBatchInputs(request, _license, out _, out _, out var limit, out _));

@@ -245,7 +245,11 @@ public sealed class DocumentWorkService
         {
             InputPath = inputPath,
             OutputPath = null,
-            OutputDirectory = batch.OutputDirectory,
+            // Each file keeps its folder below the input directory, so files of the same name in
+            // different folders of a recursive batch do not share one output.
+            OutputDirectory = string.IsNullOrWhiteSpace(batch.OutputDirectory)
+                ? batch.OutputDirectory
+                : Path.Combine(batch.OutputDirectory, Path.GetRelativePath(Path.GetFullPath(batch.InputDirectory!.Trim()), Path.GetDirectoryName(inputPath)!)),
             StyleName = batch.StyleName,
             ExportPdf = batch.ExportPdf,
             Overwrite = batch.Overwrite,
