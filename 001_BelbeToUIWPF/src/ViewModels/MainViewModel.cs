@@ -2001,7 +2001,7 @@ namespace BelbeTo.UI.WPF.ViewModels
                 // Encrypt API key before saving
                 settings.EncryptedApiKey = !string.IsNullOrEmpty(OpenAiApiKey)
                     ? _settingsService.EncryptApiKey(OpenAiApiKey)
-                    : settings.EncryptedApiKey;
+                    : null;
 
                 _settingsService.SaveSettings(settings);
                 _loggingService.Info("Settings saved successfully");
