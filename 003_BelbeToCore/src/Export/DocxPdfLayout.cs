@@ -24,6 +24,7 @@ internal sealed class DocxPdfLayout
     private readonly WordprocessingDocument _document;
     private readonly MainDocumentPart _mainPart;
     private readonly Dictionary<string, Style> _styles;
+    private readonly string? _defaultParagraphStyleId;
     private readonly Dictionary<(int NumberId, int Level), int> _numberingCounters = new();
     private static readonly Regex DateFormatSwitchPattern = new(@"\\@\s*""([^""]+)""", RegexOptions.Compiled);
     private static readonly Regex DocPropertyNamePattern = new(@"DOCPROPERTY\s+""?([A-Za-z0-9_]+)""?", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -36,6 +37,8 @@ internal sealed class DocxPdfLayout
             .Where(style => !string.IsNullOrWhiteSpace(style.StyleId?.Value))
             .ToDictionary(style => style.StyleId!.Value!, StringComparer.OrdinalIgnoreCase)
             ?? new Dictionary<string, Style>(StringComparer.OrdinalIgnoreCase);
+        _defaultParagraphStyleId = _styles.Values
+            .FirstOrDefault(style => style.Type?.Value == StyleValues.Paragraph && style.Default?.Value == true)?.StyleId?.Value;
     }
 
     public ResolvedPdfStyle DefaultStyle { get; private set; } = ResolvedPdfStyle.Default;
@@ -482,11 +485,12 @@ internal sealed class DocxPdfLayout
                 case SimpleField simpleField:
                 {
                     var run = simpleField.Descendants<Run>().FirstOrDefault();
-                    var resolved = ResolveFieldValue(simpleField.Instruction?.Value, ResolveRunStyle(style, run?.RunProperties));
+                    var runStyle = ResolveRunStyle(style, run?.RunProperties);
+                    var resolved = ResolveFieldValue(simpleField.Instruction?.Value, runStyle);
                     // An unsupported field keeps the result text Word stored for it.
                     resolved ??= string.IsNullOrEmpty(simpleField.InnerText)
                         ? null
-                        : new PdfRun(simpleField.InnerText, ResolveRunStyle(style, run?.RunProperties), PdfFieldValueSource.Literal);
+                        : new PdfRun(simpleField.InnerText, runStyle, PdfFieldValueSource.Literal);
                     if (resolved is not null)
                     {
                         runs.Add(resolved);
@@ -842,8 +846,7 @@ internal sealed class DocxPdfLayout
     private ResolvedPdfStyle ResolveParagraphStyle(Paragraph? paragraph, ParagraphProperties? directProperties)
     {
         // A paragraph without a style id takes the document's default paragraph style.
-        var styleId = directProperties?.ParagraphStyleId?.Val?.Value
-            ?? _styles.Values.FirstOrDefault(style => style.Type?.Value == StyleValues.Paragraph && style.Default?.Value == true)?.StyleId?.Value;
+        var styleId = directProperties?.ParagraphStyleId?.Val?.Value ?? _defaultParagraphStyleId;
         return ResolveStyleProperties(styleId).ApplyParagraphProperties(directProperties);
     }
 
